@@ -717,11 +717,11 @@ namespace solriRo
 			}
 
 			// Send the feature state back to the inputs.
-			SetActionFlags((ActionFlags)SetIfChanged(ChangeFlags.FEATURE_BIT_STATE_CHANGED, 
+			SetActionFlags((ActionFlags)SetIfChanged(ChangeFlags.Actions, 
 				(int)GetActionFlags(), (int)featureState, false));
 
 			// Send back the conditional action state.
-			SetActionState((ActionState)SetIfChanged(ChangeFlags.CONDITIONAL_ACTION_STATE_CHANGED, 
+			SetActionState((ActionState)SetIfChanged(ChangeFlags.Rating, 
 				(int)GetActionState(), (int)condState, false));
 			
 			// Fields are updated one by one in this order. If one throws, for example on an
@@ -731,12 +731,12 @@ namespace solriRo
 				PlayerState deviceState =
 					GetDeviceStateFromText(XmlHelper.ReadStringElement(text, "status/state"));
 				SetPlayerState(
-					(PlayerState)SetIfChanged(ChangeFlags.DEVICE_STATE_CHANGED, 
+					(PlayerState)SetIfChanged(ChangeFlags.State, 
 						(int)GetPlayerState(), (int)deviceState, false));
 				
 				ushort volume = GetVolumePercent(XmlHelper.ReadIntElement(text, "status/volume"));
 				SetVolume(
-					(ushort)SetIfChanged(ChangeFlags.VOLUME_CHANGED, 
+					(ushort)SetIfChanged(ChangeFlags.Volume, 
 						GetVolume(), volume, false));
 				
 				// The cast truncates toward zero, e.g. -12.7 dB is stored as -12. This field
@@ -745,25 +745,25 @@ namespace solriRo
 				
 				bool mute = XmlHelper.ReadIntElement(text, "status/mute") > 0;
 				SetMuted(
-					SetIfChanged(ChangeFlags.MUTE_CHANGED, 
+					SetIfChanged(ChangeFlags.Mute, 
 						IsMuted(), mute, false));
 				
 				RepeatMode repeat =
 					GetRepeatTypes(XmlHelper.ReadIntElement(text, "status/repeat"));
 				SetRepeatMode(
-					(RepeatMode)SetIfChanged(ChangeFlags.REPEAT_CHANGED, 
+					(RepeatMode)SetIfChanged(ChangeFlags.Repeat, 
 						(int)GetRepeatMode(), (int)repeat, false));
 				
 				bool shuffle = XmlHelper.ReadIntElement(text, "status/shuffle") > 0;
-				SetShuffled(SetIfChanged(ChangeFlags.SHUFFLE_CHANGED, IsShuffled(), shuffle, false));
+				SetShuffled(SetIfChanged(ChangeFlags.Shuffle, IsShuffled(), shuffle, false));
 				
 				// The cast drops fractions, e.g. 93.8 seconds becomes 93.
 				ushort timeSecs = (ushort)XmlHelper.ReadDoubleElement(text, "status/secs");
-				SetElapsedSeconds((ushort)SetIfChanged(ChangeFlags.TIME_SECS_OFFSET_CHANGED,
+				SetElapsedSeconds((ushort)SetIfChanged(ChangeFlags.Position,
 					GetElapsedSeconds(), timeSecs, false));
 				
 				timeSecs = (ushort)XmlHelper.ReadDoubleElement(text, "status/totlen");
-				SetTotalSeconds((ushort)SetIfChanged(ChangeFlags.TIME_SECS_TOTAL_CHANGED,
+				SetTotalSeconds((ushort)SetIfChanged(ChangeFlags.Length,
 					GetTotalSeconds(), timeSecs, false));
 				
 				string title1 = XmlHelper.ReadStringElement(text, "status/title1");
@@ -796,11 +796,11 @@ namespace solriRo
 					titles.Add(title3_);
 				}
 
-				SetTitleLine1(SetIfChanged(ChangeFlags.TITLE1_CHANGED, GetTitleLine1(), 
+				SetTitleLine1(SetIfChanged(ChangeFlags.Line1, GetTitleLine1(), 
 					titles.Count > 0 ? titles[0] : string.Empty, false));
-				SetTitleLine2(SetIfChanged(ChangeFlags.TITLE2_CHANGED, GetTitleLine2(), 
+				SetTitleLine2(SetIfChanged(ChangeFlags.Line2, GetTitleLine2(), 
 					titles.Count > 1 ? titles[1] : string.Empty, false));
-				SetTitleLine3(SetIfChanged(ChangeFlags.TITLE3_CHANGED, GetTitleLine3(), 
+				SetTitleLine3(SetIfChanged(ChangeFlags.Line3, GetTitleLine3(), 
 					titles.Count > 2 ? titles[2] : string.Empty, false));
 
 				// The device reports the artwork as a path, which is combined with this player's
@@ -808,20 +808,20 @@ namespace solriRo
 				string image = BluOsPlayer.BuildUrl(ipAddress_.ToString(), 
 					port_, XmlHelper.ReadStringElement(text, "status/image"));
 				SetImageUrl(
-					SetIfChanged(ChangeFlags.ARTWORK_CHANGED, 
+					SetIfChanged(ChangeFlags.ImageUrl, 
 						GetImageUrl(), image, false));
 				
 				int playListId = XmlHelper.ReadIntElement(text, "status/pid");
 				SetPlaybackId(
-					SetIfChanged(ChangeFlags.PLAYLIST_ID_CHANGED, 
+					SetIfChanged(ChangeFlags.PlayQueue, 
 						GetPlaybackId(), playListId, false));
 				int radioPresetId = XmlHelper.ReadIntElement(text, "status/prid");
 				SetPresetId(
-					SetIfChanged(ChangeFlags.RADIO_PRESET_ID_CHANGED, 
+					SetIfChanged(ChangeFlags.Presets, 
 						GetPresetId(), radioPresetId, false));
 				int songId = XmlHelper.ReadIntElement(text, "status/sid");
 				SetServiceId(
-					SetIfChanged(ChangeFlags.SONG_ID_CHANGED, 
+					SetIfChanged(ChangeFlags.Services, 
 						GetServiceId(), songId, false));
 				
 				// Flag first time as false.
@@ -888,7 +888,7 @@ namespace solriRo
 			
 			ushort volume = GetVolumePercent(XmlHelper.ReadIntElement(text, "volume"));
 			SetVolume(
-				(ushort)SetIfChanged(ChangeFlags.VOLUME_CHANGED, 
+				(ushort)SetIfChanged(ChangeFlags.Volume, 
 					GetVolume(), volume, false));
 			
 			// In this reply dB and mute are attributes of the volume element, while in the status
@@ -897,7 +897,7 @@ namespace solriRo
 			
 			bool mute = XmlHelper.ReadIntAttribute(text, "volume", "mute") > 0;
 			SetMuted(
-				SetIfChanged(ChangeFlags.MUTE_CHANGED, 
+				SetIfChanged(ChangeFlags.Mute, 
 					IsMuted(), mute, false));
 		}
 		

@@ -551,7 +551,7 @@ internal sealed class BluOsPlayer
             if ((response.Code == 200))
             {
                 deviceState.ParseVolumeStatus(BluOsPlayer.ReadContentUtf8(response));
-                client.a(deviceState);
+                client.ApplyDeviceState(deviceState);
                 SetConnected(true);
             }
         }
@@ -593,14 +593,14 @@ internal sealed class BluOsPlayer
     /// </summary>
     public TransLanguage GetLanguage()
     {
-        return client.T;
+        return client.translationLanguage;
     }
     
     private string GetAcceptLanguage()
     {
         // The four listed languages are mapped to BCP-47 tags, and any other value is sent as its
         // enum name.
-        switch (client.T)
+        switch (client.translationLanguage)
         {
             case TransLanguage.enGB:
                 return "en-GB";
@@ -611,13 +611,13 @@ internal sealed class BluOsPlayer
             case TransLanguage.frCA:
                 return "fr-CA";
             default:
-                return client.T.ToString();
+                return client.translationLanguage.ToString();
         }
     }
     /// <summary>
     ///  <para>Debugging and call backs</para>
     /// </summary>
-    public void Log(LogLevel level, string format, object[] args)
+    public void Log(LogLevel level, string format, params object[] args)
     {
         // String.Format runs even when nothing is written. Trace and any other unlisted level
         // reach only the verbose output, never ErrorLog.
@@ -625,7 +625,7 @@ internal sealed class BluOsPlayer
         string @as = String.Format("BluOS '{0}': {1}", GetName(), message);
         if (IsVerbose())
         {
-            A.a(@as, new object[0]);
+            Logger.Write(@as, new object[0]);
         }
         switch (level)
         {
@@ -719,7 +719,7 @@ internal sealed class BluOsPlayer
                         this.etag = XmlHelper.ReadStringAttribute(BluOsPlayer.ReadContentUtf8(response), "status", "etag");
                         SetConnected(true);
                         deviceState.ParseStatus(BluOsPlayer.ReadContentUtf8(response));
-                        client.a(deviceState);
+                        client.ApplyDeviceState(deviceState);
                         // Every status change also triggers a sync-status query through the
                         // command channel, so it takes its turn behind the command gate.
                         RequestSyncStatus();
@@ -743,13 +743,13 @@ internal sealed class BluOsPlayer
     
     private void OnSyncStatus(HttpClientResponse response)
     {
-        SyncState state = new SyncState(this.address, this.port, BluOsPlayer.ReadContentUtf8(response));
+        BluOsDeviceInformation state = new BluOsDeviceInformation(this.address, this.port, BluOsPlayer.ReadContentUtf8(response));
         // This check is always true after a constructor call, so syncReceived is set for every
         // sync reply.
         if ((state != null))
         {
             syncReceived = true;
-            client.a(state);
+            client.ApplyDeviceInfo(state);
         }
     }
 }

@@ -25,7 +25,7 @@ namespace solriRo
         public BrowseListMenu(BluOSClient client, BluOSMediaPlayerMenu player, string title, string browseKey, string query) : base(client, player)
         {
             this.title = title;
-            subtitle = Translations.Lookup(client.Language, PlayerMessage.Loading);
+            subtitle = Translations.Lookup(client.translationLanguage, PlayerMessage.Loading);
             // Passing null for the third callback means no handler is supplied for that event;
             // only load completion and busy are handled here.
             session = new BrowseSession(client, browseKey, query, OnLoaded, null, OnBusy);
@@ -105,7 +105,7 @@ namespace solriRo
             // with only a cancel button.
             if (session.IsInError())
             {
-                menu.AddObject(
+                menu.RaiseStatusMsgEvent(
                     BluOSMediaPlayerMenu.MessageType.Error,
                     string.Concat(session.GetErrorMessage(), ": ", session.GetErrorDetail()),
                     0,
@@ -114,7 +114,7 @@ namespace solriRo
                     true,
                     new[]
                     {
-                      Translations.Lookup(client.Language, PlayerMessage.PlayClearCancel),
+                      Translations.Lookup(client.translationLanguage, PlayerMessage.PlayClearCancel),
                     },
                     false);
             }
@@ -133,10 +133,10 @@ namespace solriRo
         {
             if (session.HasItemContextMenu(a))
             {
-                return Translations.Lookup(client.Language, PlayerMessage.HoldForMore);
+                return Translations.Lookup(client.translationLanguage, PlayerMessage.HoldForMore);
             }
 
-            return session.HasItemPlayUrl(a) ? Translations.Lookup(client.Language, PlayerMessage.HoldToPlayAll) : string.Empty;
+            return session.HasItemPlayUrl(a) ? Translations.Lookup(client.translationLanguage, PlayerMessage.HoldToPlayAll) : string.Empty;
         }
 
         public override string GetItemImage(int a)
@@ -152,7 +152,7 @@ namespace solriRo
         {
             if (session.HasItemBrowseKey(a))
             {
-                menu.AddObject(new BrowseListMenu(client, menu, session.GetItemTitle(a), session.GetItemBrowseKey(a), null));
+                menu.PushMenu(new BrowseListMenu(client, menu, session.GetItemTitle(a), session.GetItemBrowseKey(a), null));
             }
             else if (session.HasItemPlayUrl(a))
             {
@@ -174,7 +174,7 @@ namespace solriRo
             {
                 // The context-menu folder is opened with an empty query rather than null, unlike a
                 // normal browse.
-                menu.AddObject(new BrowseListMenu(client, menu, session.GetItemTitle(a), session.GetItemContextMenuKey(a), string.Empty));
+                menu.PushMenu(new BrowseListMenu(client, menu, session.GetItemTitle(a), session.GetItemContextMenuKey(a), string.Empty));
             }
             else if (session.HasItemPlayUrl(a))
             {
@@ -206,7 +206,7 @@ namespace solriRo
         /// </summary>
         public void OpenFolder(string a)
         {
-            menu.AddObject(new BrowseListMenu(client, menu, a, session.GetSearchKey(), a));
+            menu.PushMenu(new BrowseListMenu(client, menu, a, session.GetSearchKey(), a));
         }
         #endregion
     }

@@ -51,7 +51,7 @@ namespace solriRo
             if (this.onRequest != null)
                 this.onRequest();
             // The request completes asynchronously through OnResponse.
-            this.client.a(this.browseKey, parameters, new ResponseHandler(OnResponse)); // Send message to player
+            this.client.RegisterCallback(this.browseKey, parameters, new ResponseHandler(OnResponse)); // Send message to player
 
         }
         #endregion
@@ -74,7 +74,7 @@ namespace solriRo
         // Called if Browse does not respond within timeframe
         void OnTimeout(object state)
         {
-            client.a(LogLevel.Debug, "Browse Timeout!");
+            client.LogMessage(LogLevel.Debug, "Browse Timeout!");
             try
             {
                 itemsLock.Enter();
@@ -83,7 +83,7 @@ namespace solriRo
                 if (items.Count == 0)
                 {
                     BrowseItem item = new BrowseItem();
-                    item.SetTitle(Translations.Lookup(client.T, PlayerMessage.BrowseTimeout));
+                    item.SetTitle(Translations.Lookup(client.translationLanguage, PlayerMessage.BrowseTimeout));
                     item.SetBrowseKey(string.Empty);
                     item.SetPlayUrl(string.Empty);
                     item.SetImageUrl(string.Empty);
@@ -168,7 +168,7 @@ namespace solriRo
                             if (items.Count == 0)
                             {
                                 BrowseItem item = new BrowseItem();
-                                item.SetTitle(Translations.Lookup(client.T, PlayerMessage.BrowseNoItems));
+                                item.SetTitle(Translations.Lookup(client.translationLanguage, PlayerMessage.BrowseNoItems));
                                 item.SetBrowseKey(string.Empty);
                                 item.SetPlayUrl(string.Empty);
                                 item.SetImageUrl(string.Empty);
@@ -186,7 +186,7 @@ namespace solriRo
                 }
                 catch (Exception ex) // Parsing error
                 {
-                    client.a(LogLevel.Debug, "Browse Error : " + ex.Message);
+                    client.LogMessage(LogLevel.Debug, "Browse Error : " + ex.Message);
                 }
 
                 try
@@ -197,7 +197,7 @@ namespace solriRo
                     if (items.Count == 0)
                     {
                         BrowseItem item = new BrowseItem();
-                        item.SetTitle(Translations.Lookup(client.T, PlayerMessage.BrowseError));
+                        item.SetTitle(Translations.Lookup(client.translationLanguage, PlayerMessage.BrowseError));
                         item.SetBrowseKey(string.Empty);
                         item.SetPlayUrl(string.Empty);
                         item.SetImageUrl(string.Empty);
@@ -220,7 +220,7 @@ namespace solriRo
                         onNextPage();
                     if (onRequest != null)
                         onRequest();
-                    client.a(nextKey, string.Empty, new ResponseHandler(OnResponse));
+                    client.RegisterCallback(nextKey, string.Empty, new ResponseHandler(OnResponse));
                     return;
                 }
             }
@@ -280,7 +280,7 @@ namespace solriRo
                         }
                         else
                         {
-                            client.a(LogLevel.Notice, "Empty item in Browse response");
+                            client.LogMessage(LogLevel.Notice, "Empty item in Browse response");
                         }
                     }
                 }

@@ -20,7 +20,7 @@ namespace solriRo
         {
             // A length of zero means the queue is empty or not yet loaded, so busy is shown until
             // a length notification arrives.
-            if (client.PlayQueue.GetLength() == 0)
+            if (client.playQueue.GetLength() == 0)
             {
                 agent.RaiseBusyEvent(true, 2);
             }
@@ -28,7 +28,7 @@ namespace solriRo
 
         public override string GetTitle()
         {
-            return Translations.Lookup(client.Language, PlayerMessage.PlayQueue);
+            return Translations.Lookup(client.translationLanguage, PlayerMessage.PlayQueue);
         }
 
         public override string GetSubtitle()
@@ -43,27 +43,27 @@ namespace solriRo
 
         public override int GetItemCount()
         {
-            return client.PlayQueue.GetLength();
+            return client.playQueue.GetLength();
         }
 
         public override string GetItemTitle(int a)
         {
-            return client.PlayQueue.GetItemTitle(a);
+            return client.playQueue.GetItemTitle(a);
         }
 
         public override string GetItemSubtitle(int a)
         {
-            return client.PlayQueue.GetItemSubtitle(a);
+            return client.playQueue.GetItemSubtitle(a);
         }
 
         public override string GetItemImage(int a)
         {
-            return client.PlayQueue.GetItemImage(a);
+            return client.playQueue.GetItemImage(a);
         }
 
         public override void InvokeItem(int a)
         {
-            client.PlayQueue.PlayItem(a);
+            client.playQueue.PlayItem(a);
         }
 
         public override void HoldItem(int a)
@@ -79,8 +79,8 @@ namespace solriRo
     {
         public PlayFunctionsMenu(BluOSClient client, BluOSMediaPlayerMenu agent) : base(client, agent)
         {
-            label = new[] { Translations.Lookup(client.Language, PlayerMessage.PlayClear) };
-            status = new[] { Translations.Lookup(client.Language, PlayerMessage.PlayClearDescription) };
+            label = new[] { Translations.Lookup(client.translationLanguage, PlayerMessage.PlayClear) };
+            status = new[] { Translations.Lookup(client.translationLanguage, PlayerMessage.PlayClearDescription) };
             // Indices are the values InvokeItem switches on, so each entry here needs a matching
             // case there.
             indices = new[] { 1 };
@@ -90,12 +90,12 @@ namespace solriRo
 
         public override string GetTitle()
         {
-            return Translations.Lookup(client.Language, PlayerMessage.PlayQueue);
+            return Translations.Lookup(client.translationLanguage, PlayerMessage.PlayQueue);
         }
 
         public override string GetSubtitle()
         {
-            return Translations.Lookup(client.Language, PlayerMessage.PlayFunctions);
+            return Translations.Lookup(client.translationLanguage, PlayerMessage.PlayFunctions);
         }
         #endregion
 
@@ -108,17 +108,17 @@ namespace solriRo
                 case 1:
                     // The confirmation carries cancel first and confirm second; the clear itself
                     // is not done here.
-                    menu.AddObject(
-                        BluOSMediaPlayerMenu.MessageType.Confirmation,
-                        Translations.Lookup(client.Language, PlayerMessage.PlayClearWarning),
+                    menu.RaiseStatusMsgEvent(
+                        BluOSMediaPlayerMenu.MessageType.ConfirmClearPlayQueue,
+                        Translations.Lookup(client.translationLanguage, PlayerMessage.PlayClearWarning),
                         5,
                         "confirmation",
                         String.Empty,
                         true,
                         new[]
                         {
-                          Translations.Lookup(client.Language, PlayerMessage.PlayClearCancel),
-                          Translations.Lookup(client.Language, PlayerMessage.PlayClearConfirm),
+                          Translations.Lookup(client.translationLanguage, PlayerMessage.PlayClearCancel),
+                          Translations.Lookup(client.translationLanguage, PlayerMessage.PlayClearConfirm),
                         },
                         false);
                     break;
@@ -136,9 +136,9 @@ namespace solriRo
 
         public PresetsMenu(BluOSClient client, BluOSMediaPlayerMenu agent) : base(client, agent)
         {
-            if (client.Presets.IsCacheExpired())
+            if (client.presets.IsCacheExpired())
             {
-                client.Presets.Refresh();
+                client.presets.Refresh();
             }
         }
 
@@ -146,7 +146,7 @@ namespace solriRo
 
         public override string GetTitle()
         {
-            return Translations.Lookup(client.Language, PlayerMessage.Presets);
+            return Translations.Lookup(client.translationLanguage, PlayerMessage.Presets);
         }
 
         public override string GetSubtitle()
@@ -166,22 +166,22 @@ namespace solriRo
 
         public override int GetItemCount()
         {
-            return client.Presets.CountPresets();
+            return client.presets.CountPresets();
         }
 
         public override string GetItemTitle(int a)
         {
-            return client.Presets.GetPresetLabel(a);
+            return client.presets.GetPresetLabel(a);
         }
 
         public override string GetItemImage(int a)
         {
-            return client.Presets.GetPresetImage(a);
+            return client.presets.GetPresetImage(a);
         }
 
         public override void InvokeItem(int a)
         {
-            client.Presets.PlayPreset(a);
+            client.presets.PlayPreset(a);
         }
         #endregion
     }
@@ -226,7 +226,7 @@ namespace solriRo
         public HomeMenu(BluOSClient client, BluOSMediaPlayerMenu agent) : base(client, agent)
         {
             // No services yet means the list has not loaded, so busy is shown until it arrives.
-            if (client.Services.CountServices() == 0)
+            if (client.browse.CountServices() == 0)
             {
                 agent.RaiseBusyEvent(true, 1);
             }
@@ -236,7 +236,7 @@ namespace solriRo
 
         public override string GetTitle()
         {
-            return Translations.Lookup(client.Language, PlayerMessage.HomeMenu);
+            return Translations.Lookup(client.translationLanguage, PlayerMessage.HomeMenu);
         }
 
         public override string GetSubtitle()
@@ -256,17 +256,17 @@ namespace solriRo
 
         public override int GetItemCount()
         {
-            return client.Services.CountServices() + 1;
+            return client.browse.CountServices() + 1;
         }
 
         public override string GetItemTitle(int a)
         {
-            return a == 0 ? Translations.Lookup(client.Language, PlayerMessage.Presets) : client.Services.GetServiceName(a - 1);
+            return a == 0 ? Translations.Lookup(client.translationLanguage, PlayerMessage.Presets) : client.browse.GetServiceName(a - 1);
         }
 
         public override string GetItemImage(int a)
         {
-            return a == 0 ? client.FormUrl(@"/images/ci_mypresets.png") : client.Services.GetServiceImage(a - 1);
+            return a == 0 ? client.FormUrl(@"/images/ci_mypresets.png") : client.browse.GetServiceImage(a - 1);
         }
 
         /// <summary>
@@ -277,19 +277,19 @@ namespace solriRo
         {
             if (0 == a)
             {
-                menu.AddObject(new PresetsMenu(client, menu));
+                menu.PushMenu(new PresetsMenu(client, menu));
             }
-            else if (client.Services.HasBrowseKey(a - 1))
+            else if (client.browse.HasBrowseKey(a - 1))
             {
-                menu.AddObject(new BrowseListMenu(client, menu, client.Services.GetServiceName(a - 1), client.Services.GetBrowseKey(a - 1), null));
+                menu.PushMenu(new BrowseListMenu(client, menu, client.browse.GetServiceName(a - 1), client.browse.GetBrowseKey(a - 1), null));
             }
-            else if (client.Services.HasPlayUrl(a - 1))
+            else if (client.browse.HasPlayUrl(a - 1))
             {
-                client.Services.PlayService(a - 1);
+                client.browse.PlayService(a - 1);
             }
             else
             {
-                client.LogMessage(LogLevel.Warning, "Unable to action service item {0}", client.Services.GetServiceName(a - 1));
+                client.LogMessage(LogLevel.Warning, "Unable to action service item {0}", client.browse.GetServiceName(a - 1));
             }
         }
         #endregion
@@ -808,10 +808,28 @@ namespace solriRo
         private readonly BluOsPlayer player;
         private List<ServiceItem> services = new List<ServiceItem>();
         private DateTime lastRefresh;
+        /// <summary>
+        /// True from a Refresh until its reply arrives or Abort is called.
+        /// </summary>
+        private bool busy;
 
         public ServiceList(BluOsPlayer client)
         {
             player = client;
+        }
+
+        public bool IsBusy()
+        {
+            return busy;
+        }
+
+        /// <summary>
+        /// Stops waiting for the pending reply: it still fills the list, but no longer tells the
+        /// panel that the services changed.
+        /// </summary>
+        public void Abort()
+        {
+            busy = false;
         }
 
         public bool IsCacheExpired()
@@ -832,6 +850,7 @@ namespace solriRo
             {
                 listLock.Leave();
             }
+            busy = true;
             player.GetBrowseRoot(this.OnServices);
         }
 
@@ -841,6 +860,8 @@ namespace solriRo
         //
         private void OnServices(HttpClientResponse a)
         {
+            bool notify = busy;
+            busy = false;
             try
             {
                 //
@@ -890,7 +911,10 @@ namespace solriRo
                         listLock.Leave();
                     }
 
-                    player.NotifyBrowseableServicesUpdated(this.services.Count);
+                    if (notify)
+                    {
+                        player.NotifyBrowseableServicesUpdated(this.services.Count);
+                    }
                 }
                 else
                 {

@@ -285,7 +285,7 @@ namespace solriRo
                     {
                         // Endpoints that match no registered player are dropped, so the result can
                         // be shorter than the endpoint list.
-                        if (client != null && client.HostIpAddress.ToString() == endpoint.a() && client.HostPort == endpoint.et())
+                        if (client != null && client.HostIpAddress.ToString() == endpoint.Id() && client.HostPort == endpoint.Port())
                         {
                             result.Add(client);
                             break;

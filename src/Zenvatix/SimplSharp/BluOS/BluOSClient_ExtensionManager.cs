@@ -535,7 +535,7 @@ namespace Zenvatix.SimplSharp.BluOS
                 if (_PlayerIconURL != value)
                 {
                     _PlayerIconURL = value;
-                    ReportState("PlayerIconUrl", value);
+                    ReportState("PlayerIconURL", value);
                 }
             }
         }
@@ -549,7 +549,7 @@ namespace Zenvatix.SimplSharp.BluOS
                 if (_LaunchUri != value)
                 {
                     _LaunchUri = value;
-                    ReportState("LaunchUri", value);
+                    ReportState("LaunchURI", value);
                 }
             }
         }
@@ -874,19 +874,19 @@ namespace Zenvatix.SimplSharp.BluOS
         public bool Repeat()
         {
             // If it's OFF then set it to REPEAT ALL
-            if (_State.GetRepeatMode() == BluOsDeviceState.RepeatMode.Off)
+            if (_State.GetRepeatMode() == BluOsDeviceState.RepeatMode.RepeatOff)
             {
-                return this._BluOSApi.SetRepeat(BluOsDeviceState.RepeatMode.All);
+                return this._BluOSApi.SetRepeat(BluOsDeviceState.RepeatMode.RepeatPlayList);
             }
 
             // If it's REPEAT ALL then set it to REPEAT ONE
-            if (_State.GetRepeatMode() == BluOsDeviceState.RepeatMode.All)
+            if (_State.GetRepeatMode() == BluOsDeviceState.RepeatMode.RepeatPlayList)
             {
-                return this._BluOSApi.SetRepeat(BluOsDeviceState.RepeatMode.One);
+                return this._BluOSApi.SetRepeat(BluOsDeviceState.RepeatMode.RepeatTrack);
             }
 
             // Otherwise it's REPEAT ONE, so set it to OFF
-            return this._BluOSApi.SetRepeat(BluOsDeviceState.RepeatMode.Off);
+            return this._BluOSApi.SetRepeat(BluOsDeviceState.RepeatMode.RepeatOff);
         }
 
         /// <summary>

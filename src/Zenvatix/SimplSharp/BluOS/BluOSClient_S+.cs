@@ -89,7 +89,7 @@ namespace Zenvatix.SimplSharp.BluOS
             // several bits.
             if ((state.GetChangeFlags() & BluOsDeviceState.ChangeFlags.State) != 0)
             {
-                // Only Play and Stream run the timer. Starting is still reported as "playing"
+                // Only Play and Stream run the timer. Connect is still reported as "playing"
                 // below.
                 if (state.GetPlayerState() == BluOsDeviceState.PlayerState.Play || state.GetPlayerState() == BluOsDeviceState.PlayerState.Stream)
                 {
@@ -223,13 +223,13 @@ namespace Zenvatix.SimplSharp.BluOS
             // LaunchExt are not touched here.
             if ((state.GetChangeFlags() & BluOsDeviceState.ChangeFlags.Actions) != 0)
             {
-                this._UpdateActions("Shuffle", (state.GetActionFlags() & BluOsDeviceState.ActionFlags.Shuffle) != 0);
-                this._UpdateActions("Repeat", (state.GetActionFlags() & BluOsDeviceState.ActionFlags.Repeat) != 0);
-                this._UpdateActions("PreviousTrack", (state.GetActionFlags() & BluOsDeviceState.ActionFlags.SkipReverse) != 0);
-                this._UpdateActions("NextTrack", (state.GetActionFlags() & BluOsDeviceState.ActionFlags.Skip) != 0);
-                this._UpdateActions("Seek", (state.GetActionFlags() & BluOsDeviceState.ActionFlags.Seek) != 0);
-                this._UpdateActions("ThumbsUp", (state.GetActionFlags() & BluOsDeviceState.ActionFlags.ThumbsUp) != 0);
-                this._UpdateActions("ThumbsDown", (state.GetActionFlags() & BluOsDeviceState.ActionFlags.ThumbsDown) != 0);
+                this._UpdateActions("Shuffle", (state.GetActionFlags() & BluOsDeviceState.ActionFlags.CanShuffle) != 0);
+                this._UpdateActions("Repeat", (state.GetActionFlags() & BluOsDeviceState.ActionFlags.CanRepeat) != 0);
+                this._UpdateActions("PreviousTrack", (state.GetActionFlags() & BluOsDeviceState.ActionFlags.BackSong) != 0);
+                this._UpdateActions("NextTrack", (state.GetActionFlags() & BluOsDeviceState.ActionFlags.SkipSong) != 0);
+                this._UpdateActions("Seek", (state.GetActionFlags() & BluOsDeviceState.ActionFlags.CanSeek) != 0);
+                this._UpdateActions("ThumbsUp", (state.GetActionFlags() & BluOsDeviceState.ActionFlags.LoveSong) != 0);
+                this._UpdateActions("ThumbsDown", (state.GetActionFlags() & BluOsDeviceState.ActionFlags.BanSong) != 0);
             }
 
             if ((state.GetChangeFlags() & BluOsDeviceState.ChangeFlags.Rating) != 0)
@@ -265,8 +265,8 @@ namespace Zenvatix.SimplSharp.BluOS
         /// <param name="moduleInfo"></param>
         internal void ApplyDeviceInfo(BluOsDeviceInformation moduleInfo)
         {
-            this.PlayerName = moduleInfo.Name;
-            this.PlayerIconURL = moduleInfo.Id;
+            this.PlayerName = moduleInfo.Name();
+            this.PlayerIconURL = moduleInfo.Id();
             // Sent before the S+ callback and the registry update.
             this.FireStateChangedEvent();
 
@@ -281,7 +281,7 @@ namespace Zenvatix.SimplSharp.BluOS
             PlayerRegistry.UpdatePlayer(this);
 
             // Group membership is applied after the player itself is registered.
-            PlayerRegistry.UpdateGroup(this, moduleInfo.Group, moduleInfo.Slaves);
+            PlayerRegistry.UpdateGroup(this, moduleInfo.Group(), moduleInfo.Slaves());
         }
 
         /// <summary>
@@ -420,8 +420,8 @@ namespace Zenvatix.SimplSharp.BluOS
             {
                 case BluOsDeviceState.PlayerState.Play:
                 case BluOsDeviceState.PlayerState.Stream:
-                case BluOsDeviceState.PlayerState.Starting:
-                    // Starting reports "playing" before the timer runs.
+                case BluOsDeviceState.PlayerState.Connect:
+                    // Connect reports "playing" before the timer runs.
                     return "playing";
 
                 case BluOsDeviceState.PlayerState.Pause:
@@ -442,14 +442,14 @@ namespace Zenvatix.SimplSharp.BluOS
         {
             switch (repeatState)
             {
-                case BluOsDeviceState.RepeatMode.All:
+                case BluOsDeviceState.RepeatMode.RepeatPlayList:
                     // CRPC numbering: 2 is repeat all, 1 is repeat one, 0 is off.
                     return 2;
 
-                case BluOsDeviceState.RepeatMode.One:
+                case BluOsDeviceState.RepeatMode.RepeatTrack:
                     return 1;
 
-                case BluOsDeviceState.RepeatMode.Off:
+                case BluOsDeviceState.RepeatMode.RepeatOff:
                 default:
                     return 0;
             }
@@ -569,7 +569,7 @@ namespace Zenvatix.SimplSharp.BluOS
         /// <param name="level"></param>
         /// <param name="format"></param>
         /// <param name="args"></param>
-        internal void LogMessage(LogLevel level, string format, object[] args)
+        internal void LogMessage(LogLevel level, string format, params object[] args)
         {
             this._BluOSApi.Log(level, format, args);
         }

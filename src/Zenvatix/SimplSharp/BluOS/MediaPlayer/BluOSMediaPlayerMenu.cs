@@ -4,6 +4,7 @@ using System.Linq;
 using Crestron.CRPC;
 using Crestron.CRPC.Common;
 using Crestron.SimplSharp;
+using solriRo;
 namespace Zenvatix.SimplSharp.BluOS.MediaPlayer
 {
 [CrpcObject("f6c10e67-2675-4e15-95e7-8b94fc900568")]
@@ -105,9 +106,9 @@ public class BluOSMediaPlayerMenu : IMenu
         {
             Title = menu.GetTitle();
             Subtitle = menu.GetSubtitle();
-            ListSpecificFunctions = menu.GetListSpecificFunctions();
+            ListSpecificFunctions = menu.GetListSpecials();
             ItemCnt = menu.GetItemCount();
-            ListItemIcons = menu.GetListItemIcons();
+            ListItemIcons = menu.HasImages();
             // Level is read from the stack depth after the push or pop, and its setter only queues
             // the value.
             SetStateValue("Level", Level);
@@ -280,7 +281,7 @@ public class BluOSMediaPlayerMenu : IMenu
         public string[] ActionsAvailable
         {
             get { return actionsAvailable; }
-            set { actionsAvailable = value; SetStateValue("ActionAvailable", value); }
+            set { actionsAvailable = value; SetStateValue("ActionsAvailable", value); }
         }
 
         [CrpcMember("Subtitle")]
@@ -446,7 +447,7 @@ public class BluOSMediaPlayerMenu : IMenu
                     {
                         L1 = _menu.GetItemTitle(item + i - 1),
                         L2 = _menu.GetItemSubtitle(item + i - 1),
-                        URL = _menu.GetItemIconUrl(item + i - 1)
+                        URL = _menu.GetItemImage(item + i - 1)
                     };
                 }
                 catch (Exception ex)
@@ -478,7 +479,7 @@ public class BluOSMediaPlayerMenu : IMenu
                 case MessageType.ConfirmClearPlayQueue:
                     if (id == 2)
                     {
-                        client.playQueue.Clear();
+                        client.playQueue.ClearQueue();
                         PopMenu();
                         PopMenu();
                     }
@@ -490,7 +491,7 @@ public class BluOSMediaPlayerMenu : IMenu
                     break;
 
                 default:
-                    client.LogMessage(LogLevel.Warn, "Unhandled menu message response");
+                    client.LogMessage(LogLevel.Warning, "Unhandled menu message response");
                     return false;
             }
             return true;

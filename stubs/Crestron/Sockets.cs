@@ -1,0 +1,45 @@
+// Stand-in for the Crestron SDK's Crestron.SimplSharp.CrestronSockets UDP server: a UDP socket from
+// System.Net.Sockets that may share its port and send broadcasts.
+using System;
+using System.Net.Sockets;
+
+namespace Crestron.SimplSharp.CrestronSockets
+{
+    public delegate void UDPServerReceiveCallback(UDPServer server, int numberOfBytesReceived);
+
+    public sealed class UDPServer
+    {
+        private Socket socket;
+
+        public byte[] IncomingDataBuffer { get; private set; }
+
+        public UDPServer()
+        {
+            IncomingDataBuffer = new byte[65536];
+        }
+
+        public void EnableUDPServer(IPAddress address, int localPort, int remotePort)
+        {
+            socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            socket.EnableBroadcast = true;
+            socket.Bind(new System.Net.IPEndPoint(address.Address, localPort));
+        }
+
+        /// <summary>
+        /// Waits for one datagram on another thread, then hands its length to the callback.
+        /// </summary>
+        public void ReceiveDataAsync(UDPServerReceiveCallback callback)
+        {
+            socket.ReceiveAsync(new ArraySegment<byte>(IncomingDataBuffer), SocketFlags.None).ContinueWith(delegate (System.Threading.Tasks.Task<int> received)
+            {
+                callback(this, received.Result);
+            });
+        }
+
+        public void SendData(byte[] data, int length, IPEndPoint remote)
+        {
+            socket.SendTo(data, 0, length, SocketFlags.None, remote.EndPoint);
+        }
+    }
+}
