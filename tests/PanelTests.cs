@@ -19,8 +19,9 @@ namespace BluOS.Tests
         {
             player = rig.Follow("k", "Panel");
             mediaPlayer = rig.PlayerObject("k");
-            // The queue, presets and services are loaded before the first SyncStatus is asked for.
+            // The player is named by its SyncStatus, and its services are loaded when the home menu lists them.
             rig.WaitFor("k UpdateDeviceInfo 0");
+            rig.WaitFor("\"ListSpecificFunctions\":[\"QuickList\",\"BackToTop\"],\"ItemCnt\":5");
             menu = (string)Call(mediaPlayer + ".GetMenu", "\"panel-a\"")["instanceName"];
         }
 

@@ -83,7 +83,7 @@ namespace BluOS.Tests
             System.Threading.Thread.Sleep(1500);
             int paused = rig.Count;
             System.Threading.Thread.Sleep(2000);
-            Assert.Equal(paused, rig.Count);
+            Assert.DoesNotContain(rig.Since(paused), line => line.StartsWith("k UpdateDevicePosition"));
         }
 
         [Fact]

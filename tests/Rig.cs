@@ -44,6 +44,14 @@ namespace BluOS.Tests
             get { lock (lines) { return lines.Count; } }
         }
 
+        public string[] Since(int from)
+        {
+            lock (lines)
+            {
+                return lines.Skip(from).ToArray();
+            }
+        }
+
         /// <summary>
         /// Starts a fake player on a port no other test uses; its zone is the port offset.
         /// </summary>

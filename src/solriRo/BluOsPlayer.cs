@@ -46,6 +46,11 @@ internal sealed class BluOsPlayer
     /// non-null for the skip, back, love and ban lookups.
     /// </summary>
     private BluOsDeviceState deviceState = new BluOsDeviceState(IPAddress.None, 11000);
+    /// <summary>
+    /// The volume reply and the status poll come back on two threads; each parses into deviceState and
+    /// applies its change flags under this lock, so that neither clears the other's flags.
+    /// </summary>
+    private readonly CCriticalSection stateLock = new CCriticalSection();
     private IPAddress address;
     private ushort port;
     private BluOSClient client;
@@ -550,8 +555,16 @@ internal sealed class BluOsPlayer
         {
             if ((response.Code == 200))
             {
-                deviceState.ParseVolumeStatus(BluOsPlayer.ReadContentUtf8(response));
-                client.ApplyDeviceState(deviceState);
+                try
+                {
+                    stateLock.Enter();
+                    deviceState.ParseVolumeStatus(BluOsPlayer.ReadContentUtf8(response));
+                    client.ApplyDeviceState(deviceState);
+                }
+                finally
+                {
+                    stateLock.Leave();
+                }
                 SetConnected(true);
             }
         }
@@ -718,8 +731,16 @@ internal sealed class BluOsPlayer
                     {
                         this.etag = XmlHelper.ReadStringAttribute(BluOsPlayer.ReadContentUtf8(response), "status", "etag");
                         SetConnected(true);
-                        deviceState.ParseStatus(BluOsPlayer.ReadContentUtf8(response));
-                        client.ApplyDeviceState(deviceState);
+                        try
+                        {
+                            stateLock.Enter();
+                            deviceState.ParseStatus(BluOsPlayer.ReadContentUtf8(response));
+                            client.ApplyDeviceState(deviceState);
+                        }
+                        finally
+                        {
+                            stateLock.Leave();
+                        }
                         // Every status change also triggers a sync-status query through the
                         // command channel, so it takes its turn behind the command gate.
                         RequestSyncStatus();

@@ -2,7 +2,6 @@
 // System.Net.Http, with only the members the library calls.
 using System;
 using System.Collections.Generic;
-using System.Threading.Tasks;
 
 namespace Crestron.SimplSharp.Net
 {
@@ -137,11 +136,11 @@ namespace Crestron.SimplSharp.Net.Http
         }
 
         /// <summary>
-        /// Sends on another thread; the callback gets the reply, or UNKNOWN_ERROR and no reply.
+        /// Sends on a thread of its own; the callback gets the reply, or UNKNOWN_ERROR and no reply.
         /// </summary>
         public DISPATCHASYNC_ERROR DispatchAsyncEx(HttpClientRequest request, HTTPClientResponseCallbackEx callback, object userObject)
         {
-            Task.Run(delegate ()
+            CrestronInvoke.BeginInvoke(delegate (object unused)
             {
                 HttpClientResponse response = null;
                 try

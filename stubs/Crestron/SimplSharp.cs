@@ -116,11 +116,22 @@ namespace Crestron.SimplSharp
     public static class CrestronInvoke
     {
         /// <summary>
-        /// Runs the work on a thread of its own, since callers may block there for good.
+        /// Runs the work on a thread of its own, since callers may block there for good; an exception
+        /// it throws goes to the error log.
         /// </summary>
         public static void BeginInvoke(CrestronSharpHelperDelegate work)
         {
-            Thread thread = new Thread(delegate () { work(null); });
+            Thread thread = new Thread(delegate ()
+            {
+                try
+                {
+                    work(null);
+                }
+                catch (Exception ex)
+                {
+                    ErrorLog.Error("Unhandled exception in a thread: {0}", ex);
+                }
+            });
             thread.IsBackground = true;
             thread.Start();
         }

@@ -1,6 +1,5 @@
 // Stand-in for the Crestron SDK's Crestron.SimplSharp.CrestronSockets UDP server: a UDP socket from
 // System.Net.Sockets that may share its port and send broadcasts.
-using System;
 using System.Net.Sockets;
 
 namespace Crestron.SimplSharp.CrestronSockets
@@ -27,13 +26,13 @@ namespace Crestron.SimplSharp.CrestronSockets
         }
 
         /// <summary>
-        /// Waits for one datagram on another thread, then hands its length to the callback.
+        /// Waits for one datagram on a thread of its own, then hands its length to the callback.
         /// </summary>
         public void ReceiveDataAsync(UDPServerReceiveCallback callback)
         {
-            socket.ReceiveAsync(new ArraySegment<byte>(IncomingDataBuffer), SocketFlags.None).ContinueWith(delegate (System.Threading.Tasks.Task<int> received)
+            CrestronInvoke.BeginInvoke(delegate (object unused)
             {
-                callback(this, received.Result);
+                callback(this, socket.Receive(IncomingDataBuffer));
             });
         }
 

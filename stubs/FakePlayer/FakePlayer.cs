@@ -19,6 +19,10 @@ namespace FakeBluOS
     public sealed class FakePlayer : IDisposable
     {
         private const int PageSize = 3;
+        /// <summary>
+        /// Like a player on a network, it takes a few milliseconds to answer.
+        /// </summary>
+        private static readonly TimeSpan AnswerTime = TimeSpan.FromMilliseconds(20);
         private const int PresetCount = 3;
         private static readonly List<FakePlayer> Players = new List<FakePlayer>();
         private static readonly string[] Stations = { "Jazz FM", "Classic Rock", "Smooth Jazz", "News Talk", "Chill Beats" };
@@ -171,6 +175,7 @@ namespace FakeBluOS
             {
                 log.WriteLine("{0} <- {1}", Name, context.Request.Url.PathAndQuery);
             }
+            await Task.Delay(AnswerTime);
             XElement reply;
             if (path == "/Status")
             {
