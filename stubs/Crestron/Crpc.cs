@@ -11,7 +11,9 @@ using Crestron.CRPC;
 
 namespace Crestron.SimplSharp
 {
+#pragma warning disable CS8981 // the name the library calls it by
     public delegate void simplsharpstringcallback(string message);
+#pragma warning restore CS8981
 }
 
 namespace Crestron.CRPC
