@@ -88,6 +88,10 @@ namespace BluOS.Tests
             Assert.Equal(new[] { "Track 20", "Loading..." }, Titles(20, 2));
             rig.WaitFor(menu + ".ListChanged\",\"params\":{\"item\":21,\"count\":5}");
             Assert.Equal(new[] { "Track 21", "Track 22" }, Titles(21, 2));
+            // Rows past the end are asked for once, not again and again.
+            Titles(25, 3);
+            System.Threading.Thread.Sleep(2500);
+            Assert.Single(player.Requests, request => request.StartsWith("/Playlist?start=25"));
             Call(menu + ".Select", "3");
             Rig.WaitForRequest(player, "/Play?id=2");
 

@@ -385,12 +385,13 @@ namespace solriRo
         }
 
         /// <summary>
-        /// Records the highest row wanted and starts one range fetch at a time; a call during a
-        /// load only raises the target, and OnItemsReceived carries on until it is reached.
+        /// Records the highest row wanted, up to the last row, and starts one range fetch at a time;
+        /// a call during a load only raises the target, and OnItemsReceived carries on until it is
+        /// reached.
         /// </summary>
         private void RequestItems(int a)
         {
-            requestedIndex = Math.Max(requestedIndex, a);
+            requestedIndex = Math.Max(requestedIndex, Math.Min(a, length - 1));
             if (loading)
             {
                 return;
