@@ -84,8 +84,7 @@ namespace Crestron.SimplSharp.Net.Http
     {
         public enum DISPATCHASYNC_ERROR
         {
-            SUCCESS,
-            PENDING
+            SUCCESS
         }
 
         private System.Net.Http.HttpClient client;
