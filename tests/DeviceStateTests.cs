@@ -90,6 +90,11 @@ namespace BluOS.Tests
             Assert.Equal(Flags.Actions, state.GetChangeFlags());
             Assert.Equal(BluOsDeviceState.ActionFlags.BackSong | BluOsDeviceState.ActionFlags.SkipSong
                 | BluOsDeviceState.ActionFlags.CanRepeat | BluOsDeviceState.ActionFlags.CanShuffle, state.GetActionFlags());
+
+            // A value that holds an element reads as 0, and the rest of the status still counts.
+            state.ParseStatus(Status(volume: 10, title: "D").Replace("<db>-30</db>", "<db><x/></db>"));
+            Assert.Equal(0, state.GetDbLevel());
+            Assert.Equal("D", state.GetTitleLine1());
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Diagnostics;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -34,11 +35,15 @@ namespace BluOS.Tests
             DeviceInfo heard = null;
             BluOSClient client = new BluOSClient();
             Task subscribe = Task.Run(() => BluOsDiscovery.Subscribe(client, "  RULE Player ", info => { calls++; heard = info; }));
-            // Once the binding is made the broadcasts begin, and the replies wait until they are sent.
+            // Once the binding is made the broadcasts begin; they go on for some ten seconds, and a
+            // reply is handled at once.
             IDictionary bindings = (IDictionary)typeof(BluOsDiscovery).GetField("clients", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             Rig.Wait(() => bindings.Contains(client) ? bindings : null, "the binding");
             Thread.Sleep(200);
+            Stopwatch handling = Stopwatch.StartNew();
             Receive(Packet(" rule PLAYER", 10));
+            Assert.InRange(handling.ElapsedMilliseconds, 0, 5000);
+            Assert.Equal(1, calls);
             Receive(Packet("Rule Player", 11));
             Receive(Packet("Rule Player", 12, 8, 7));
             Receive(Packet("Rule Player", 13, 15, 16));

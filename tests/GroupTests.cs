@@ -47,6 +47,10 @@ namespace BluOS.Tests
 
             rig.Run("info IdentifySlotByName 0 InfoTwo");
             Assert.Equal("InfoTwo", Read("info GetPlayerNameByIndex 0"));
+            // A player that registers later goes to the slot named for it.
+            rig.Run("info IdentifySlotByName 40 InfoLate");
+            Players("InfoLate");
+            Assert.Equal("InfoLate", Read("info GetPlayerNameByIndex 40"));
 
             int mark = rig.Count;
             players[1].Dispose();

@@ -21,7 +21,7 @@ namespace BluOS.Tests
             mediaPlayer = rig.PlayerObject("k");
             // The player is named by its SyncStatus, and its services are loaded when the home menu lists them.
             rig.WaitFor("k UpdateDeviceInfo 0");
-            rig.WaitFor("\"ListSpecificFunctions\":[\"QuickList\",\"BackToTop\"],\"ItemCnt\":5");
+            rig.WaitFor("\"ListSpecificFunctions\":[\"QuickList\",\"BackToTop\"],\"ItemCnt\":6");
             menu = (string)Call(mediaPlayer + ".GetMenu", "\"panel-a\"")["instanceName"];
         }
 
@@ -63,7 +63,10 @@ namespace BluOS.Tests
             Assert.Equal(new[] { "My Presets", "Radio", "Library", "Podcasts", "Bluetooth" }, Titles(1, 5));
             Assert.False((bool)Call(menu + ".IsMenuAvailable"));
 
+            int mark = rig.Count;
+            Call(menu + ".ActionsAvailable", "[\"Select\"]");
             Assert.True((bool)Call(menu + ".Select", "1"));
+            rig.WaitFor("\"ActionsAvailable\":[\"Select\"]", mark);
             Assert.True((bool)Call(menu + ".IsMenuAvailable"));
             Assert.Equal(new[] { "1: Jazz FM", "2: Classic Rock", "3: Smooth Jazz" }, Titles(1, 3));
             Call(menu + ".Select", "2");
@@ -140,6 +143,15 @@ namespace BluOS.Tests
             rig.WaitFor("\"ListSpecificFunctions\":[\"PlayAll\"", mark);
             Call(menu + ".PlayAll");
             Rig.WaitForRequest(player, "/Add?playnow=1&album=Blue%20Train");
+
+            // A folder whose pages outlast the wait for it is finished once, by the wait.
+            Call(menu + ".BackToTop");
+            mark = rig.Count;
+            Call(menu + ".Select", "6");
+            rig.WaitFor(menu + ".StateChanged\",\"params\":{\"Subtitle\":\"\",\"ItemCnt\":", mark);
+            mark = rig.Count;
+            System.Threading.Thread.Sleep(5000);
+            Assert.DoesNotContain(rig.Since(mark), line => line.Contains(menu + ".StateChanged") && line.Contains("\"ItemCnt\""));
         }
 
         [Fact]

@@ -23,15 +23,22 @@ namespace BluOS.Tests
             rig.WaitFor("k UpdateDeviceLine1 Track 1");
             rig.WaitFor("k UpdateDeviceUrl http://127.0.0.1:" + player.Port + "/Artwork?title=Track%201");
             rig.WaitFor("StateChanged\",\"params\":{\"PlayerState\":\"paused\"");
+            rig.Run("k DirectVolume 0");
+            Rig.WaitForRequest(player, "/Volume?level=0");
 
             int mark = rig.Count;
             player.Dispose();
             rig.WaitFor("k UpdateConnectionState 0", mark);
             rig.WaitFor("StatusMsgChanged\",\"params\":{\"message\":\"Offline. Trying to connect...\"", mark);
+            // A level that could not be sent is sent when asked for again.
+            rig.Run("k DirectVolume 32768");
+            System.Threading.Thread.Sleep(500);
 
             mark = rig.Count;
             player = new FakePlayer("Follow", player.Port, null);
             rig.WaitFor("k UpdateConnectionState 1", mark);
+            rig.Run("k DirectVolume 32768");
+            Rig.WaitForRequest(player, "/Volume?level=50");
         }
 
         [Fact]
@@ -84,6 +91,11 @@ namespace BluOS.Tests
             int paused = rig.Count;
             System.Threading.Thread.Sleep(2000);
             Assert.DoesNotContain(rig.Since(paused), line => line.StartsWith("k UpdateDevicePosition"));
+
+            // A stream reports no length: its position counts on.
+            rig.Run("k RecallPreset 2");
+            rig.WaitFor("k UpdateDeviceState 3", paused);
+            rig.WaitFor("k UpdateDevicePosition 2", paused);
         }
 
         [Fact]

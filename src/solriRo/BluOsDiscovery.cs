@@ -16,8 +16,8 @@ namespace solriRo
     static class BluOsDiscovery
     {
         /// <summary>
-        /// Created once by the first Subscribe and shared by every client. Later subscribers reuse
-        /// it, and it is never torn down.
+        /// Created by the first Subscribe whose setup succeeds and shared by every client. Later
+        /// subscribers reuse it, and it is never torn down.
         /// </summary>
         static UDPServer listener;
         static bool debugLogging;
@@ -77,14 +77,20 @@ namespace solriRo
                 if (BluOsDiscovery.listener == null)
                 {
                     BluOsDiscovery.listener = new UDPServer();
-                    BluOsDiscovery.listener.EnableUDPServer(IPAddress.Any, BluOsDiscovery.DiscoveryPort, BluOsDiscovery.DiscoveryPort);
+                    SocketErrorCodes result = BluOsDiscovery.listener.EnableUDPServer(IPAddress.Any, BluOsDiscovery.DiscoveryPort, BluOsDiscovery.DiscoveryPort);
+                    if (result != SocketErrorCodes.SOCKET_OK)
+                    {
+                        throw new Exception(result.ToString());
+                    }
                     BluOsDiscovery.listener.ReceiveDataAsync(new UDPServerReceiveCallback(BluOsDiscovery.OnDataReceived));
                 }
             }
             catch (Exception ex)
             {
                 // This fails when something else already holds UDP port 11430. The client is then
-                // not registered and no broadcast is sent.
+                // not registered and no broadcast is sent, and the listener is dropped so that the
+                // next Subscribe sets it up again.
+                BluOsDiscovery.listener = null;
                 ErrorLog.Error("Unable to create the BluOS LSDP listener - is it already running on another slot?: " + ex.Message);
                 return;
             }
@@ -120,26 +126,28 @@ namespace solriRo
             {
                 registryLock.Leave();
             }
+            bool known;
             try
             {
                 registryLock.Enter();
                 // If the player is already known, the callback runs at once. This path does not
                 // set the notified flag, so the next reply from that player calls the callback
                 // again.
-                if (devices.ContainsKey(normalizedKey))
+                known = devices.ContainsKey(normalizedKey);
+                if (known)
                 {
                     callback(devices[normalizedKey]);
-                }
-                else
-                {
-                    // This runs while registryLock is held. Incoming replies that need the lock
-                    // wait until all six sends and their sleeps have finished.
-                    BluOsDiscovery.SendDiscoveryBroadcast();
                 }
             }
             finally
             {
                 registryLock.Leave();
+            }
+            if (!known)
+            {
+                // Sent after registryLock is released, so replies are handled while the six sends
+                // and their sleeps go on.
+                BluOsDiscovery.SendDiscoveryBroadcast();
             }
         }
         ///<summary> 
@@ -211,6 +219,9 @@ namespace solriRo
                 // Packets of 11 bytes or fewer are ignored without a log entry.
                 if (length > 11)
                 {
+                    // Only the bytes received count, so a read past them throws below rather than
+                    // reading what a longer packet left in the reused buffer.
+                    Array.Resize(ref data, length);
                     Dictionary<string, string> recDict = new Dictionary<string, string>();
                     // The byte at offset 8 is the MAC length. Only 6-byte addresses are accepted,
                     // and any other value drops the packet.

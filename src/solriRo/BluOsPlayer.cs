@@ -60,7 +60,10 @@ internal sealed class BluOsPlayer
     private HttpClient commandClient = null;
     private CTimer commandTimer = null;
     private CEvent commandEvent = null;
-    public int VolumeLevel;
+    /// <summary>
+    /// The last level sent, -1 when none is known to have gone out, so that any level is sent.
+    /// </summary>
+    public int VolumeLevel = -1;
     private HttpClient volumeClient = null;
     private CTimer volumeTimer = null;
     private CEvent volumeEvent = null;
@@ -134,9 +137,9 @@ internal sealed class BluOsPlayer
     
     /// <summary>
     /// The port is DefaultPort plus the offset, so an offset of 2 gives port 11002. The long-poll
-    /// thread starts before the clients, timers and events are created, and it uses address and
-    /// port, which are set first. Calling Connect again keeps existing clients and timers but
-    /// replaces deviceState.
+    /// thread starts last, once the clients, timers, events and deviceState that its first status
+    /// uses are in place. Calling Connect again keeps existing clients and timers but replaces
+    /// deviceState.
     /// </summary>
     public void Connect(BluOSClient owner, string playerName, IPAddress hostAddress, ushort portOffset)
     {
@@ -144,7 +147,6 @@ internal sealed class BluOsPlayer
         this.address = hostAddress;
         this.port = (ushort)(DefaultPort + portOffset);
         this.client = owner;
-        StartLongPoll();
         if ((commandClient == null))
         {
             CreateCommandClient();
@@ -172,6 +174,7 @@ internal sealed class BluOsPlayer
             volumeEvent = new CEvent(true, true);
         }
         this.deviceState = new BluOsDeviceState(this.address, port);
+        StartLongPoll();
     }
     /// <summary>
     ///  <para>Support methods</para>
@@ -368,8 +371,9 @@ internal sealed class BluOsPlayer
     
     public bool SetVolume(int level)
     {
-        // Sends only when the level changes. VolumeLevel is public, so code that writes it
-        // directly can suppress the next SetVolume with the same value.
+        // Sends only when the level changes. A send that fails resets VolumeLevel, so the same level
+        // can be asked for again. VolumeLevel is public, so code that writes it directly can
+        // suppress the next SetVolume with the same value.
         if ((VolumeLevel != level))
         {
             VolumeLevel = level;
@@ -540,6 +544,7 @@ internal sealed class BluOsPlayer
             SetConnected(false);
         }
         CreateVolumeClient();
+        VolumeLevel = -1;
         volumeEvent.Set();
         return false;
     }
@@ -571,6 +576,7 @@ internal sealed class BluOsPlayer
         else
         {
             CreateVolumeClient();
+            VolumeLevel = -1;
         }
         // Stopping the timer and setting the event lets the next volume command go straight away
         // instead of waiting the full 2.5 s.

@@ -98,13 +98,18 @@ namespace solriRo
                 itemsLock.Leave();
             }
 
-            // Finish can be reached from both the timer and the response path.
+            // Finish can be reached from both the timer and the response path; it finishes once.
             Finish();
         }
 
         // Browse response returned
         void OnResponse(HttpClientResponse response)
         {
+            // A reply that comes after the timer has finished the session is dropped.
+            if (timeoutTimer == null)
+            {
+                return;
+            }
             // Error check
             if (response.Code < 200 || response.Code > 399) // If not a good code
             {
@@ -138,7 +143,7 @@ namespace solriRo
                     else // Success
                     {
                         // A document with neither an error nor a browse root makes browse null;
-                        // the resulting exception is logged by the catch below.
+                        // the catch below logs the resulting exception and marks the error.
                         XElement browse = document.Element("browse");
 
                         XAttribute playUrlAttribute = browse.Attribute("playURL");
@@ -186,6 +191,8 @@ namespace solriRo
                 }
                 catch (Exception ex) // Parsing error
                 {
+                    // Shown with the default error message and detail.
+                    this.SetInError(true);
                     client.LogMessage(LogLevel.Debug, "Browse Error : " + ex.Message);
                 }
 
@@ -230,13 +237,14 @@ namespace solriRo
 
         void Finish()
         {
-            // stop timer
-            if (timeoutTimer != null)
+            // stop timer; only the first of the timer and the last reply takes it and finishes
+            CTimer timer = System.Threading.Interlocked.Exchange(ref timeoutTimer, null);
+            if (timer == null)
             {
-                timeoutTimer.Stop();
-                timeoutTimer.Dispose();
-                timeoutTimer = null;
+                return;
             }
+            timer.Stop();
+            timer.Dispose();
             // onComplete is not null-checked, unlike the other callbacks, so it must be supplied.
             onComplete();
         }

@@ -391,13 +391,22 @@ namespace solriRo
         /// </summary>
         private void RequestItems(int a)
         {
-            requestedIndex = Math.Max(requestedIndex, Math.Min(a, length - 1));
-            if (loading)
+            try
             {
-                return;
-            }
+                // Under the lock, so two callers cannot both see no load and start the same range.
+                listLock.Enter();
+                requestedIndex = Math.Max(requestedIndex, Math.Min(a, length - 1));
+                if (loading)
+                {
+                    return;
+                }
 
-            loading = true;
+                loading = true;
+            }
+            finally
+            {
+                listLock.Leave();
+            }
             // The count is capped at the rows left, e.g. with length 45 and 40 items loaded it
             // asks for 5 from position 40.
             player.GetPlaylistRange(nItems(), Math.Min(20, length - nItems()), OnItemsReceived);
@@ -409,10 +418,6 @@ namespace solriRo
 
             try
             {
-                // Loading is cleared first so a parse failure cannot leave the list stuck with no
-                // further fetches.
-                loading = false;
-
                 XDocument document = XDocument.Parse(BluOsPlayer.ReadContentUtf8(a));
 
                 XElement playlist = document.Element(@"playlist");
@@ -452,6 +457,10 @@ namespace solriRo
                             empty.SetTitle(Translations.Lookup(player.GetLanguage(), PlayerMessage.PlayNoItems));
                             items.Add(empty);
                         }
+
+                        // Cleared with the rows in place, so a request waiting for the lock asks
+                        // for the rows after them.
+                        loading = false;
                     }
                     finally
                     {
@@ -459,8 +468,8 @@ namespace solriRo
                     }
 
                     // If rows past what arrived are still wanted, the next range is fetched at
-                    // once.
-                    if (requestedIndex >= nItems())
+                    // once; a range that brought no rows ends the chain.
+                    if (nItems() > previousCount && requestedIndex >= nItems())
                     {
                         RequestItems(requestedIndex);
                     }
@@ -474,11 +483,14 @@ namespace solriRo
                 }
                 else
                 {
+                    loading = false;
                     player.Log(LogLevel.Error, "Failed to extract play queue info");
                 }
             }
             catch (Exception e)
             {
+                // A reply that fails to parse ends the load too, so later rows can still be fetched.
+                loading = false;
                 player.Log(LogLevel.Error, "Play Queue Error : {0}", e.Message);
             }
         }
@@ -704,7 +716,16 @@ namespace solriRo
                 error.SetId(0);
                 error.SetName(Translations.Lookup(this.player.GetLanguage(), PlayerMessage.PresetsError));
                 error.SetImageUrl(string.Empty);
-                this.presets.Add(error);
+                try
+                {
+                    listLock.Enter();
+                    this.presets.Add(error);
+                }
+                finally
+                {
+                    listLock.Leave();
+                }
+                this.player.NotifyPresetsUpdated(this.presets.Count);
             }
         }
 

@@ -143,6 +143,7 @@ namespace solriRo
 
         public static void SetTargetName(int index, string name)
         {
+            BluOSClient previous = GetPlayer(index);
             try
             {
                 playersLock.Enter();
@@ -154,6 +155,13 @@ namespace solriRo
             finally
             {
                 playersLock.Leave();
+            }
+            // A swap changes what the slots hold, so it is raised like any other change.
+            if (GetPlayer(index) != previous)
+            {
+                EventHandler handler = playersChanged;
+                if (handler != null)
+                    handler.Invoke(null, EventArgs.Empty);
             }
         }
         private static void EnsureTargetSlot(int index)
@@ -190,6 +198,13 @@ namespace solriRo
                 playerOnline[index] = playerOnline[other];
                 playerOnline[other] = online;
             }
+        }
+        /// <summary>
+        /// The slot whose target is this name, ignoring case as IndexOfPlayerNamed does; -1 for none.
+        /// </summary>
+        private static int IndexOfTargetNamed(string name)
+        {
+            return string.IsNullOrEmpty(name) ? -1 : targetNames.FindIndex(delegate(string target) { return target != null && target.ToLower() == name.ToLower(); });
         }
         private static void EnsureSlot(int index)
         {
@@ -230,8 +245,11 @@ namespace solriRo
                         playerNames[index] = player.PlayerName;
                         playerOnline[index] = !player.OfflineState;
                         // A rename can make this player match another slot's target, so the order
-                        // is re-applied.
+                        // is re-applied, for this slot and for the slot that targets the new name.
                         ApplyTargetOrder(index);
+                        int target = IndexOfTargetNamed(player.PlayerName);
+                        if (target >= 0)
+                            ApplyTargetOrder(target);
 
                         changed = true;
                     }
@@ -254,6 +272,10 @@ namespace solriRo
                         playerOnline[slot] = !player.OfflineState;
                     }
                     ApplyTargetOrder(slot);
+                    // A player named as another slot's target moves there.
+                    int target = IndexOfTargetNamed(player.PlayerName);
+                    if (target >= 0)
+                        ApplyTargetOrder(target);
 
                     changed = true;
                 }

@@ -2,6 +2,7 @@ namespace solriRo
 {
 
 using System;
+using System.Globalization;
 using Crestron.SimplSharp.CrestronXml;
 
 
@@ -54,7 +55,8 @@ internal static class XmlHelper
             {
                 try
                 {
-                    return double.Parse(reader.Value);
+                    // XML numbers use a point, whatever the processor's culture.
+                    return double.Parse(reader.Value, CultureInfo.InvariantCulture);
                 }
                 catch
                 {
@@ -103,11 +105,10 @@ internal static class XmlHelper
         {
             try
             {
-                // Only FormatException is caught here, so other exceptions from reading the
-                // content reach the caller.
+                // Content with child elements throws XmlException, not FormatException; both give 0.
                 return reader.ReadElementContentAsInt();
             }
-            catch (FormatException)
+            catch (Exception)
             {
                 Crestron.SimplSharp.ErrorLog.Error(("XmlHelper: Element is not an int - '" + (path + "'")));
                 return 0;
@@ -128,7 +129,7 @@ internal static class XmlHelper
             {
                 return reader.ReadElementContentAsDouble();
             }
-            catch (FormatException)
+            catch (Exception)
             {
                 Crestron.SimplSharp.ErrorLog.Error(("XmlHelper: Element is not a double - '" + (path + "'")));
                 return 0d;
@@ -145,7 +146,15 @@ internal static class XmlHelper
         XmlReader reader = new XmlReader(xml);
         if (XmlHelper.MoveToPath(reader, path))
         {
-            return reader.ReadElementContentAsString();
+            try
+            {
+                return reader.ReadElementContentAsString();
+            }
+            catch (Exception)
+            {
+                Crestron.SimplSharp.ErrorLog.Error(("XmlHelper: Element is not text - '" + (path + "'")));
+                return string.Empty;
+            }
         }
         else
         {

@@ -6,6 +6,13 @@ namespace Crestron.SimplSharp.CrestronSockets
 {
     public delegate void UDPServerReceiveCallback(UDPServer server, int numberOfBytesReceived);
 
+    public enum SocketErrorCodes
+    {
+        SOCKET_OK,
+        /// <summary>The stand-in's own failure code: the socket could not be bound.</summary>
+        SOCKET_NOT_BOUND
+    }
+
     public sealed class UDPServer
     {
         private Socket socket;
@@ -17,12 +24,24 @@ namespace Crestron.SimplSharp.CrestronSockets
             IncomingDataBuffer = new byte[65536];
         }
 
-        public void EnableUDPServer(IPAddress address, int localPort, int remotePort)
+        /// <summary>
+        /// Binds the local port; a failure, such as a port that another program holds, comes back as
+        /// a code.
+        /// </summary>
+        public SocketErrorCodes EnableUDPServer(IPAddress address, int localPort, int remotePort)
         {
             socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             socket.EnableBroadcast = true;
-            socket.Bind(new System.Net.IPEndPoint(address.Address, localPort));
+            try
+            {
+                socket.Bind(new System.Net.IPEndPoint(address.Address, localPort));
+            }
+            catch (SocketException)
+            {
+                return SocketErrorCodes.SOCKET_NOT_BOUND;
+            }
+            return SocketErrorCodes.SOCKET_OK;
         }
 
         /// <summary>

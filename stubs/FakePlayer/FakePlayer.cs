@@ -23,6 +23,11 @@ namespace FakeBluOS
         /// Like a player on a network, it takes a few milliseconds to answer.
         /// </summary>
         private static readonly TimeSpan AnswerTime = TimeSpan.FromMilliseconds(20);
+        /// <summary>
+        /// Like a slow online service, the Archive takes four seconds a page: each page comes within
+        /// the library's wait for a reply, the whole folder not within its wait for a browse.
+        /// </summary>
+        private static readonly TimeSpan ArchiveTime = TimeSpan.FromSeconds(4);
         private const int PresetCount = 3;
         private static readonly List<FakePlayer> Players = new List<FakePlayer>();
         private static readonly string[] Stations = { "Jazz FM", "Classic Rock", "Smooth Jazz", "News Talk", "Chill Beats" };
@@ -175,7 +180,7 @@ namespace FakeBluOS
             {
                 log.WriteLine("{0} <- {1}", Name, context.Request.Url.PathAndQuery);
             }
-            await Task.Delay(AnswerTime);
+            await Task.Delay(path == "/Browse" && (query["key"] ?? "").StartsWith("Archive:") ? ArchiveTime : AnswerTime);
             XElement reply;
             if (path == "/Status")
             {
@@ -462,8 +467,8 @@ namespace FakeBluOS
 
         /// <summary>
         /// The browse tree: services at the root, stations paged and searchable with a context menu
-        /// each, and albums that play as a whole; an unknown key, such as the Podcasts service's,
-        /// gets an error document.
+        /// each, albums that play as a whole, and a slow archive; an unknown key, such as the
+        /// Podcasts service's, gets an error document.
         /// </summary>
         private XElement Browse(string key, string search)
         {
@@ -483,8 +488,13 @@ namespace FakeBluOS
                     Item("Radio", "browseKey", "Radio:", "image", "/images/radio.png"),
                     Item("Library", "browseKey", "Library:", "image", "/images/library.png"),
                     Item("Podcasts", "browseKey", "Podcasts:", "image", "/images/podcasts.png"),
-                    Item("Bluetooth", "playURL", "/Play?input=Bluetooth", "image", "/images/bluetooth.png")
+                    Item("Bluetooth", "playURL", "/Play?input=Bluetooth", "image", "/images/bluetooth.png"),
+                    Item("Archive", "browseKey", "Archive:", "image", "/images/archive.png")
                 };
+            }
+            else if (folder == "Archive:")
+            {
+                items = Enumerable.Range(1, 7).Select(i => Item("Reel " + i)).ToList();
             }
             else if (folder == "Radio:" || folder == "Radio:search")
             {

@@ -27,8 +27,8 @@ namespace Zenvatix.SimplSharp.BluOS
         /// </summary>
         private ushort _ElapsedTimeMark;
         /// <summary>
-        /// Upper bound for the ticking position and for Ffwd. It stays 0 until a state update with
-        /// the Length flag arrives.
+        /// Upper bound for the ticking position, none while 0, and for Ffwd. It stays 0 until a
+        /// state update with the Length flag arrives.
         /// </summary>
         private ushort _TrackTime;
 
@@ -316,8 +316,8 @@ namespace Zenvatix.SimplSharp.BluOS
         private void ElapsedTimerCb(object o)
         {
             // Capped at the track length. Example: 179 on a 180 s track gives 180, and it then
-            // stays at 180. With no length known it stays 0.
-            _ElapsedTimeMark = (ushort)Math.Min(_ElapsedTimeMark + 1, _TrackTime);
+            // stays at 180. With no length known, as on a stream, it counts on uncapped.
+            _ElapsedTimeMark = (ushort)(_TrackTime == 0 ? _ElapsedTimeMark + 1 : Math.Min(_ElapsedTimeMark + 1, _TrackTime));
 
             if (this.UpdateDevicePosition != null)
             {
