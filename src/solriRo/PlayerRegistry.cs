@@ -245,11 +245,8 @@ namespace solriRo
                         playerNames[index] = player.PlayerName;
                         playerOnline[index] = !player.OfflineState;
                         // A rename can make this player match another slot's target, so the order
-                        // is re-applied, for this slot and for the slot that targets the new name.
+                        // is re-applied.
                         ApplyTargetOrder(index);
-                        int target = IndexOfTargetNamed(player.PlayerName);
-                        if (target >= 0)
-                            ApplyTargetOrder(target);
 
                         changed = true;
                     }
@@ -272,13 +269,13 @@ namespace solriRo
                         playerOnline[slot] = !player.OfflineState;
                     }
                     ApplyTargetOrder(slot);
-                    // A player named as another slot's target moves there.
-                    int target = IndexOfTargetNamed(player.PlayerName);
-                    if (target >= 0)
-                        ApplyTargetOrder(target);
 
                     changed = true;
                 }
+                // A new or renamed player named as another slot's target moves there.
+                int target = changed ? IndexOfTargetNamed(player.PlayerName) : -1;
+                if (target >= 0)
+                    ApplyTargetOrder(target);
             }
             finally
             {
