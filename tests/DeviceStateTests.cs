@@ -66,7 +66,7 @@ namespace BluOS.Tests
             state.ParseVolumeStatus("<volume db=\"-60\" mute=\"1\">-1</volume>");
             Assert.Equal(Flags.Volume, state.GetChangeFlags());
             Assert.Equal(0, state.GetVolume());
-            Assert.True(state.IsPending());
+            Assert.True(state.IsVolumeFixed());
         }
 
         [Fact]

@@ -31,9 +31,10 @@ namespace solriRo
 		private PlayerState deviceState_;
 		private ushort volume_;
 		/// <summary>
-		/// True when the last volume reading was negative; the stored volume is then clamped to 0.
+		/// True when the last volume reading was negative, as on a fixed volume; the stored volume is
+		/// then clamped to 0.
 		/// </summary>
-		private bool pending_;
+		private bool volumeFixed_;
 		private int volumeDecibels_;
 		private bool mute_;
 		private RepeatMode repeat_;
@@ -47,7 +48,7 @@ namespace solriRo
 		private ActionFlags featureBitState_;
 		private int playListId_;
 		private int radioPresetId_;
-		private int songId_;
+		private int serviceId_;
 		private string skipSongUrl_;
 		private string backSongUrl_;
 		private string loveSongUrl_;
@@ -131,22 +132,22 @@ namespace solriRo
 		/// Gets whether the reported volume was negative.
 		/// </summary>
 		/// <returns>
-		/// The pending state.
+		/// The fixed volume state.
 		/// </returns>
-		public bool IsPending()
+		public bool IsVolumeFixed()
 		{
-			return pending_;
+			return volumeFixed_;
 		}
 		
 		/// <summary>
-		/// Sets the pending state.
+		/// Sets the fixed volume state.
 		/// </summary>
 		/// <param name='arg'>
-		/// The pending state.
+		/// The fixed volume state.
 		/// </param>
-		public void SetPending(bool arg)
+		public void SetVolumeFixed(bool arg)
 		{
-			pending_ = arg;
+			volumeFixed_ = arg;
 		}
 		
 		/// <summary>
@@ -443,7 +444,7 @@ namespace solriRo
 		/// </returns>
 		public int GetServiceId()
 		{
-			return songId_;
+			return serviceId_;
 		}
 		
 		/// <summary>
@@ -454,7 +455,7 @@ namespace solriRo
 		/// </param>
 		public void SetServiceId(int arg)
 		{
-			songId_ = arg;
+			serviceId_ = arg;
 		}
 		
 		/// <summary>
@@ -606,7 +607,7 @@ namespace solriRo
 
 			// Default the action flags so they are all off.
 			ActionFlags featureState = ActionFlags.None;
-			if (parseAttribute(xmlStatus, "canSeek"))
+			if (parseBoolElement(xmlStatus, "canSeek"))
 			{
 				featureState |= ActionFlags.CanSeek;
 			}
@@ -706,7 +707,7 @@ namespace solriRo
 			}
 
 			// When no stream URL is reported, the extra playback features are flagged as available.
-			string streamUrl = parseAttributeWithBlankDefault(xmlStatus, "streamUrl");
+			string streamUrl = parseElementWithBlankDefault(xmlStatus, "streamUrl");
 			// This also holds when the XML failed to parse. A bad reply therefore reports back,
 			// skip, repeat and shuffle as available.
 			if (string.IsNullOrEmpty(streamUrl)) {
@@ -819,10 +820,10 @@ namespace solriRo
 				SetPresetId(
 					SetIfChanged(ChangeFlags.Presets, 
 						GetPresetId(), radioPresetId, false));
-				int songId = XmlHelper.ReadIntElement(text, "status/sid");
+				int serviceId = XmlHelper.ReadIntElement(text, "status/sid");
 				SetServiceId(
 					SetIfChanged(ChangeFlags.Services, 
-						GetServiceId(), songId, false));
+						GetServiceId(), serviceId, false));
 				
 				// Flag first time as false.
 				firstTimeGuard_ = false;
@@ -833,22 +834,21 @@ namespace solriRo
 		}
 
 		/// <summary>
-		/// Despite the name, this reads a child element, not an XML attribute. A value of "1", or
-		/// any value starting with "t" or "T" such as "true", counts as true. Anything else, or a
-		/// missing element, is false.
+		/// Reads a child element. A value of "1", or any value starting with "t" or "T" such as "true",
+		/// counts as true. Anything else, or a missing element, is false.
 		/// </summary>
-		private bool parseAttribute(XElement xmlContainer, string attributeName)
+		private bool parseBoolElement(XElement xmlContainer, string elementName)
 		{
 			if (xmlContainer != null)
 			{
-				XElement xmlAttribute = xmlContainer.Element(attributeName);
-				if (xmlAttribute != null)
+				XElement xmlElement = xmlContainer.Element(elementName);
+				if (xmlElement != null)
 				{
-					string attributeValue = xmlAttribute.Value;
-					if (!string.IsNullOrEmpty(attributeValue))
+					string elementValue = xmlElement.Value;
+					if (!string.IsNullOrEmpty(elementValue))
 					{
-						if (attributeValue == "1" ||
-							attributeValue.ToLower().StartsWith("t"))
+						if (elementValue == "1" ||
+							elementValue.ToLower().StartsWith("t"))
 						{
 							return true;
 						}
@@ -862,14 +862,14 @@ namespace solriRo
 		/// Returns the child element's text, or an empty string when the container or the element
 		/// is missing.
 		/// </summary>
-		private string parseAttributeWithBlankDefault(XElement xmlContainer, string attributeName)
+		private string parseElementWithBlankDefault(XElement xmlContainer, string elementName)
 		{
 			if (xmlContainer != null)
 			{
-				XElement xmlAttribute = xmlContainer.Element(attributeName);
-				if (xmlAttribute != null)
+				XElement xmlElement = xmlContainer.Element(elementName);
+				if (xmlElement != null)
 				{
-					return xmlAttribute.Value;
+					return xmlElement.Value;
 				}
 			}
 			return string.Empty;
@@ -1026,11 +1026,11 @@ namespace solriRo
 
 		/// <summary>
 		/// Scales a 0-100 percent to the full ushort range, e.g. 50 gives 50*65535/100 = 32767 and
-		/// 100 gives 65535. Negative input gives 0 and sets the pending flag.
+		/// 100 gives 65535. Negative input, a fixed volume, gives 0 and sets the fixed flag.
 		/// </summary>
 		private ushort GetVolumePercent(int volumePercent)
 		{
-			SetPending(volumePercent < 0);
+			SetVolumeFixed(volumePercent < 0);
 			return (ushort)Math.Max(0, volumePercent * (int)ushort.MaxValue / 100);
 		}
 	}

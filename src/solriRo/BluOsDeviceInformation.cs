@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Crestron.SimplSharp;
 namespace solriRo {
 internal sealed class BluOsDeviceInformation {
-private string _id;
+private string _iconUrl;
 private string _modelName;
 private string _name;
 private string _model;
@@ -20,9 +20,9 @@ try {
 var doc = Crestron.SimplSharp.CrestronXmlLinq.XDocument.Parse(response);
 var root = doc.Element("SyncStatus");
 var valueAttrib = root.Attribute("icon");
-// The id comes from BluOsPlayer.BuildUrl over the address, port and icon attribute, empty when the
-// attribute is missing.
-this.Id(BluOsPlayer.BuildUrl(ip.ToString(), (int)port, valueAttrib != null ? valueAttrib.Value : string.Empty));
+// The icon URL comes from BluOsPlayer.BuildUrl over the address, port and icon attribute, empty
+// when the attribute is missing.
+this.IconUrl(BluOsPlayer.BuildUrl(ip.ToString(), (int)port, valueAttrib != null ? valueAttrib.Value : string.Empty));
 valueAttrib = root.Attribute("modelName");
 this.ModelName(valueAttrib != null ? valueAttrib.Value : string.Empty);
 valueAttrib = root.Attribute("name");
@@ -38,7 +38,7 @@ this.Group(valueAttrib != null ? valueAttrib.Value : string.Empty);
 var master = root.Element("master");
 if (master != null) {
 this.Master(new PlayerEndpoint());
-this.Master().Id(master.Value);
+this.Master().Address(master.Value);
 valueAttrib = master.Attribute("port");
 this.Master().Port((ushort)(valueAttrib != null ? ushort.Parse(valueAttrib.Value) : 0));
 }
@@ -53,7 +53,7 @@ valueAttrib = slave.Attribute("id");
 var id = valueAttrib != null ? valueAttrib.Value : string.Empty;
 valueAttrib = slave.Attribute("port");
 var endpoint = new PlayerEndpoint();
-endpoint.Id(id);
+endpoint.Address(id);
 endpoint.Port((ushort)(valueAttrib != null ? ushort.Parse(valueAttrib.Value) : 0));
 this.Slaves().Add(endpoint);
 }
@@ -62,12 +62,12 @@ this.Slaves().Add(endpoint);
 ErrorLog.Error($"BluOSDeviceInformation Constructor response parse error: {e.Message}");
 }
 }
-public string Id() {
-return _id;
+public string IconUrl() {
+return _iconUrl;
 }
 
-public void Id(string value) {
-_id = value;
+public void IconUrl(string value) {
+_iconUrl = value;
 }
 public string ModelName() {
 return _modelName;

@@ -183,9 +183,9 @@ namespace solriRo
                     CrestronConsole.PrintLine(" {0,-20} | {1,-8} | {2,-8} | {3,-20} | {4,-16} |  {5}", new object[]
                     {
                         device.GetName(),
-                        device.GetSerial(),
-                        device.GetGroup(),
                         device.GetModel(),
+                        device.GetVersion(),
+                        device.GetMac(),
                         device.GetHostAddress().ToString(),
                         registered ? "Y" : "N"
                     });
@@ -295,22 +295,22 @@ namespace solriRo
                             // Each field is written only when its value has changed. The same
                             // DeviceInfo object stays in the dictionary, so references held by
                             // clients see the update.
-                            if (!kpair.GetModel().Equals(recDict["MAC"]))
+                            if (!kpair.GetMac().Equals(recDict["MAC"]))
                             {
-                                kpair.SetModel(recDict["MAC"]);
+                                kpair.SetMac(recDict["MAC"]);
                             }
                             IPAddress iPAddress = IPAddress.Parse(recDict["IP"]);
                             if (!kpair.GetHostAddress().Equals(iPAddress))
                             {
                                 kpair.SetHostAddress(iPAddress);
                             }
-                            if (!kpair.GetSerial().Equals(recDict["model"]))
+                            if (!kpair.GetModel().Equals(recDict["model"]))
                             {
-                                kpair.SetSerial(recDict["model"]);
+                                kpair.SetModel(recDict["model"]);
                             }
-                            if (!kpair.GetGroup().Equals(recDict["version"]))
+                            if (!kpair.GetVersion().Equals(recDict["version"]))
                             {
-                                kpair.SetGroup(recDict["version"]);
+                                kpair.SetVersion(recDict["version"]);
                             }
                         }
                         else
@@ -329,10 +329,10 @@ namespace solriRo
                             }
                             DeviceInfo device = new DeviceInfo();
                             device.SetName(recDict["name"]);
-                            device.SetModel(recDict["MAC"]);
+                            device.SetMac(recDict["MAC"]);
                             device.SetHostAddress(IPAddress.Parse(recDict["IP"]));
-                            device.SetSerial(recDict["model"]);
-                            device.SetGroup(recDict["version"]);
+                            device.SetModel(recDict["model"]);
+                            device.SetVersion(recDict["version"]);
                             devices.Add(text, device);
                         }
                         foreach (ClientBinding breg in clients.Values)

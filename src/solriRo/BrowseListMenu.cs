@@ -22,7 +22,7 @@ namespace solriRo
         private string subtitle;
         private BrowseSession session;
 
-        public BrowseListMenu(BluOSClient client, BluOSMediaPlayerMenu player, string title, string browseKey, string query) : base(client, player)
+        public BrowseListMenu(BluOSClient client, BluOSMediaPlayerMenu menu, string title, string browseKey, string query) : base(client, menu)
         {
             this.title = title;
             subtitle = Translations.Lookup(client.translationLanguage, PlayerMessage.Loading);

@@ -33,7 +33,7 @@ namespace solriRo
         #endregion
 
         #region Constructors
-        public BrowseSession(BluOSClient client, string key, string parameters, Action onComplete, Action onNextPage, Action onRequest)
+        public BrowseSession(BluOSClient client, string key, string query, Action onComplete, Action onNextPage, Action onRequest)
         {
             this.client = client;
             this.browseKey = key;
@@ -51,7 +51,7 @@ namespace solriRo
             if (this.onRequest != null)
                 this.onRequest();
             // The request completes asynchronously through OnResponse.
-            this.client.RegisterCallback(this.browseKey, parameters, new ResponseHandler(OnResponse)); // Send message to player
+            this.client.BrowseKey(this.browseKey, query, new ResponseHandler(OnResponse)); // Send message to player
 
         }
         #endregion
@@ -227,7 +227,7 @@ namespace solriRo
                         onNextPage();
                     if (onRequest != null)
                         onRequest();
-                    client.RegisterCallback(nextKey, string.Empty, new ResponseHandler(OnResponse));
+                    client.BrowseKey(nextKey, string.Empty, new ResponseHandler(OnResponse));
                     return;
                 }
             }

@@ -309,9 +309,9 @@ namespace solriRo
         private int requestedIndex;
         private bool loading;
 
-        public PlayQueueList(BluOsPlayer client)
+        public PlayQueueList(BluOsPlayer player)
         {
-            player = client;
+            this.player = player;
         }
 
         private int nItems()
@@ -618,9 +618,9 @@ namespace solriRo
         private List<Preset> presets = new List<Preset>();
         private DateTime lastRefresh;
 
-        public PresetList(BluOsPlayer client)
+        public PresetList(BluOsPlayer player)
         {
-            player = client;
+            this.player = player;
         }
 
         public bool IsCacheExpired()
@@ -835,9 +835,9 @@ namespace solriRo
         /// </summary>
         private bool busy;
 
-        public ServiceList(BluOsPlayer client)
+        public ServiceList(BluOsPlayer player)
         {
-            player = client;
+            this.player = player;
         }
 
         public bool IsBusy()

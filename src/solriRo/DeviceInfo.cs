@@ -7,10 +7,10 @@ namespace solriRo
     sealed class DeviceInfo
     {
         string name;
-        string model;
+        string mac;
         IPAddress hostAddress;
-        string serial;
-        string group;
+        string model;
+        string version;
 
         public DeviceInfo()
         {
@@ -19,17 +19,17 @@ namespace solriRo
         public string GetName() { return name; }
         public void SetName(string value) { name = value; }
 
-        public string GetModel() { return model; }
-        public void SetModel(string value) { model = value; }
+        public string GetMac() { return mac; }
+        public void SetMac(string value) { mac = value; }
 
         public IPAddress GetHostAddress() { return hostAddress; }
         public void SetHostAddress(IPAddress value) { hostAddress = value; }
 
-        public string GetSerial() { return serial; }
-        public void SetSerial(string value) { serial = value; }
+        public string GetModel() { return model; }
+        public void SetModel(string value) { model = value; }
 
-        public string GetGroup() { return this.group; }
-        public void SetGroup(string value) { this.group = value; }
+        public string GetVersion() { return this.version; }
+        public void SetVersion(string value) { this.version = value; }
 
     }
 }

@@ -16,10 +16,10 @@ namespace solriRo
         protected BluOSMediaPlayerMenu menu;
         protected BluOSClient client;
 
-        public MenuBase(BluOSClient client, BluOSMediaPlayerMenu player)
+        public MenuBase(BluOSClient client, BluOSMediaPlayerMenu menu)
         {
             this.client = client;
-            menu = player;
+            this.menu = menu;
         }
 
         /// <summary>

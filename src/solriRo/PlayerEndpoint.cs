@@ -3,16 +3,16 @@ namespace solriRo {
 /// Address and port of one player; each pair of same-named methods reads or sets one value.
 /// </summary>
 internal sealed class PlayerEndpoint {
-private string _id;
+private string _address;
 private ushort _port;
 public PlayerEndpoint() {
 }
-public string Id() {
-return _id;
+public string Address() {
+return _address;
 }
 
-public void Id(string value) {
-_id = value;
+public void Address(string value) {
+_address = value;
 }
 public ushort Port() {
 return _port;

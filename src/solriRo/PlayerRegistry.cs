@@ -44,17 +44,13 @@ namespace solriRo
         #region Global Delegates
         #region Players
 
-        /// <summary>
-        /// Both overloads share the name AddGroupChanged, but this one subscribes to the
-        /// players-changed event, not the group event.
-        /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
-        public static void AddGroupChanged(EventHandler handler)
+        public static void AddPlayersChanged(EventHandler handler)
         {
             playersChanged += handler;
         }
         [MethodImpl(MethodImplOptions.Synchronized)]
-        public static void RemoveGroupChanged(EventHandler handler)
+        public static void RemovePlayersChanged(EventHandler handler)
         {
             playersChanged -= handler;
         }
@@ -304,7 +300,7 @@ namespace solriRo
                     {
                         // Endpoints that match no registered player are dropped, so the result can
                         // be shorter than the endpoint list.
-                        if (client != null && client.HostIpAddress.ToString() == endpoint.Id() && client.HostPort == endpoint.Port())
+                        if (client != null && client.HostIpAddress.ToString() == endpoint.Address() && client.HostPort == endpoint.Port())
                         {
                             result.Add(client);
                             break;
@@ -486,7 +482,7 @@ namespace solriRo
                 if (handler != null)
                 {
                     GroupChangedArgs args = new GroupChangedArgs();
-                    args.SetTargetName(name);
+                    args.SetGroupName(name);
                     args.SetMembers(members);
                     args.SetMemberIndexes(indexes);
                     handler(player, args);
@@ -496,7 +492,7 @@ namespace solriRo
 
         public sealed class GroupChangedArgs : EventArgs
         {
-            string targetName;
+            string groupName;
             List<BluOSClient> members;
             List<int> memberIndexes;
             public GroupChangedArgs()
@@ -504,8 +500,8 @@ namespace solriRo
             }
 
             // Name
-            public string GetTargetName() { return targetName; }
-            public void SetTargetName(string name) { targetName = name; }
+            public string GetGroupName() { return groupName; }
+            public void SetGroupName(string name) { groupName = name; }
 
             // Players
             public List<BluOSClient> GetMembers() { return members; }

@@ -126,7 +126,7 @@ namespace Zenvatix.SimplSharp.BluOS
             if ((state.GetChangeFlags() & BluOsDeviceState.ChangeFlags.Volume) != 0
                 && this.UpdateDeviceVolumeFixed != null)
             {
-                this.UpdateDeviceVolumeFixed((ushort)(state.IsPending() ? 1 : 0));
+                this.UpdateDeviceVolumeFixed((ushort)(state.IsVolumeFixed() ? 1 : 0));
             }
 
             if ((state.GetChangeFlags() & BluOsDeviceState.ChangeFlags.Mute) != 0
@@ -266,7 +266,7 @@ namespace Zenvatix.SimplSharp.BluOS
         internal void ApplyDeviceInfo(BluOsDeviceInformation moduleInfo)
         {
             this.PlayerName = moduleInfo.Name();
-            this.PlayerIconURL = moduleInfo.Id();
+            this.PlayerIconURL = moduleInfo.IconUrl();
             // Sent before the S+ callback and the registry update.
             this.FireStateChangedEvent();
 
@@ -541,12 +541,12 @@ namespace Zenvatix.SimplSharp.BluOS
         /// Browse a key on the player, handing the response to the callback
         /// </summary>
         /// <param name="key"></param>
-        /// <param name="name"></param>
+        /// <param name="query"></param>
         /// <param name="callback"></param>
-        internal void RegisterCallback(string key, string name, ResponseHandler callback)
+        internal void BrowseKey(string key, string query, ResponseHandler callback)
         {
             // The response goes to the callback supplied by the caller.
-            this._BluOSApi.BrowseKey(key, name, callback);
+            this._BluOSApi.BrowseKey(key, query, callback);
         }
 
         public void CallUrl(string url)

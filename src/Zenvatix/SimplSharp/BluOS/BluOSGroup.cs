@@ -17,11 +17,11 @@ namespace Zenvatix.SimplSharp.BluOS
         CCriticalSection csect = new CCriticalSection();
         private string grpNameOrIp;
         private ushort grpPort;
-        private bool attemptIdent;
+        private bool findByAddress;
         private string _groupName;
         private bool _grpActive;
         private int _grpSize;
-        private List<int> _memberOf;
+        private List<int> _memberIndexes;
         private BluOSClient Master;
         private List<BluOSClient> currentSlaves;
         private List<BluOSClient> pendingSlaves;
@@ -32,7 +32,7 @@ namespace Zenvatix.SimplSharp.BluOS
             // Both handlers go to the registry; group-change events update the shown state, and
             // refresh events resolve the leader.
             PlayerRegistry.AddGroupChanged(new EventHandler<PlayerRegistry.GroupChangedArgs>(OnGroupChanged));
-            PlayerRegistry.AddGroupChanged(new EventHandler(OnGroupRefresh));
+            PlayerRegistry.AddPlayersChanged(new EventHandler(OnGroupRefresh));
             // currentSlaves stays null until the first group-change event from the leader, so
             // every reader checks it for null.
             pendingSlaves = new List<BluOSClient>();
@@ -90,8 +90,8 @@ namespace Zenvatix.SimplSharp.BluOS
         public ushort IsPlayerInGroup(ushort i)
         {
             // Returns 0 before any group information has arrived from the leader.
-            if (_memberOf == null) { return 0; }
-            return (ushort)(_memberOf.Contains(i) ? 1 : 0);
+            if (_memberIndexes == null) { return 0; }
+            return (ushort)(_memberIndexes.Contains(i) ? 1 : 0);
         }
 
         public void Initialise(SimplSharpString nameOrIp, ushort portOffset)
@@ -105,11 +105,11 @@ namespace Zenvatix.SimplSharp.BluOS
                 // If the text parses as an IP address, the player is looked up by address;
                 // otherwise it is looked up by name.
                 IPAddress.Parse(grpNameOrIp);
-                attemptIdent = true;
+                findByAddress = true;
             }
             catch
             {
-                attemptIdent = false;
+                findByAddress = false;
             }
         }
 
@@ -125,12 +125,12 @@ namespace Zenvatix.SimplSharp.BluOS
                     try
                     {
                         csect.Enter();
-                        _groupName = e.GetTargetName();
+                        _groupName = e.GetGroupName();
                         _grpActive = !(e.GetMembers() == null);
                         // The size counts the leader as well: two members give a size of 3. No
                         // member list means no active group and a size of 0.
                         _grpSize = e.GetMembers() != null ? e.GetMembers().Count + 1 : 0;
-                        _memberOf = e.GetMemberIndexes();
+                        _memberIndexes = e.GetMemberIndexes();
                         currentSlaves = e.GetMembers();
                     }
                     finally
@@ -155,7 +155,7 @@ namespace Zenvatix.SimplSharp.BluOS
             // failed lookup is retried on the next refresh.
             if (Master == null)
             {
-                Master = PlayerRegistry.FindPlayer(attemptIdent, grpNameOrIp, this.grpPort);
+                Master = PlayerRegistry.FindPlayer(findByAddress, grpNameOrIp, this.grpPort);
                 SPlusDelegate d = UpdateGroupInformation;
                 if (d != null)
                 {

@@ -32,7 +32,7 @@ namespace Zenvatix.SimplSharp.BluOS
         public void Initialise()
         {
             // The registry's refresh event tells S+ that the player list may have changed.
-            PlayerRegistry.AddGroupChanged(new EventHandler(OnListUpdated));
+            PlayerRegistry.AddPlayersChanged(new EventHandler(OnListUpdated));
 
             // Called once straight away so S+ gets the current player count without waiting for
             // the first event.
