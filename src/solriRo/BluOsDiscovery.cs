@@ -253,31 +253,31 @@ namespace solriRo
                     }));
                     // From offset 24 on, each record is a length byte followed by that many UTF-8
                     // bytes. Records come in pairs, key then value.
-                    int num2 = BluOsDiscovery.TxtOffset;
+                    int offset = BluOsDiscovery.TxtOffset;
                     // Exactly four key/value pairs are read. A zero-length key ends the loop with
                     // a return, so a shorter list is dropped before anything is stored.
                     for (int index = 0; index < 4; index++)
                     {
                         // A read past the end of the buffer throws here. The outer catch logs it,
                         // and the packet is discarded.
-                        if (data[num2] == 0)
+                        if (data[offset] == 0)
                         {
                             return;
                         }
-                        string text = Encoding.UTF8.GetString(data, num2 + 1, (int)data[num2]);
-                        num2 = num2 + 1 + (int)data[num2];
+                        string key = Encoding.UTF8.GetString(data, offset + 1, data[offset]);
+                        offset = offset + 1 + data[offset];
                         // If a key repeats or collides with "MAC" or "IP", Add throws and the
                         // whole packet is dropped.
-                        recDict.Add(text, Encoding.UTF8.GetString(data, num2 + 1, (int)data[num2]));
-                        num2 += 1 + (int)data[num2];
+                        recDict.Add(key, Encoding.UTF8.GetString(data, offset + 1, data[offset]));
+                        offset += 1 + data[offset];
                     }
                     try
                     {
                         registryLock.Enter();
                         // Every reply must carry "name", "model" and "version" among its four
                         // keys. If one is missing, the lookup throws and the reply is only logged.
-                        string text = BluOsDiscovery.NormalizeName(recDict["name"]);
-                        if (devices.ContainsKey(text))
+                        string name = BluOsDiscovery.NormalizeName(recDict["name"]);
+                        if (devices.ContainsKey(name))
                         {
                             if (BluOsDiscovery.IsDebugLogging())
                             {
@@ -291,26 +291,26 @@ namespace solriRo
                                     recDict["version"]
                                 });
                             }
-                            DeviceInfo kpair = devices[text];
+                            DeviceInfo existing = devices[name];
                             // Each field is written only when its value has changed. The same
                             // DeviceInfo object stays in the dictionary, so references held by
                             // clients see the update.
-                            if (!kpair.GetMac().Equals(recDict["MAC"]))
+                            if (!existing.GetMac().Equals(recDict["MAC"]))
                             {
-                                kpair.SetMac(recDict["MAC"]);
+                                existing.SetMac(recDict["MAC"]);
                             }
-                            IPAddress iPAddress = IPAddress.Parse(recDict["IP"]);
-                            if (!kpair.GetHostAddress().Equals(iPAddress))
+                            IPAddress address = IPAddress.Parse(recDict["IP"]);
+                            if (!existing.GetHostAddress().Equals(address))
                             {
-                                kpair.SetHostAddress(iPAddress);
+                                existing.SetHostAddress(address);
                             }
-                            if (!kpair.GetModel().Equals(recDict["model"]))
+                            if (!existing.GetModel().Equals(recDict["model"]))
                             {
-                                kpair.SetModel(recDict["model"]);
+                                existing.SetModel(recDict["model"]);
                             }
-                            if (!kpair.GetVersion().Equals(recDict["version"]))
+                            if (!existing.GetVersion().Equals(recDict["version"]))
                             {
-                                kpair.SetVersion(recDict["version"]);
+                                existing.SetVersion(recDict["version"]);
                             }
                         }
                         else
@@ -333,18 +333,18 @@ namespace solriRo
                             device.SetHostAddress(IPAddress.Parse(recDict["IP"]));
                             device.SetModel(recDict["model"]);
                             device.SetVersion(recDict["version"]);
-                            devices.Add(text, device);
+                            devices.Add(name, device);
                         }
-                        foreach (ClientBinding breg in clients.Values)
+                        foreach (ClientBinding binding in clients.Values)
                         {
                             // Each binding is notified at most once by incoming packets. Later
                             // replies still update the DeviceInfo, but they do not call the
                             // callback again.
-                            if (!breg.IsNotified() && breg.GetKey() == text && devices.ContainsKey(text))
+                            if (!binding.IsNotified() && binding.GetKey() == name && devices.ContainsKey(name))
                             {
                                 // Callbacks run on the receive thread while registryLock is held.
-                                breg.GetCallback()(devices[text]);
-                                breg.SetNotified(true);
+                                binding.GetCallback()(devices[name]);
+                                binding.SetNotified(true);
                             }
                         }
                     }
@@ -378,34 +378,28 @@ namespace solriRo
             }
             // Uses adapter 0 only. The directed broadcast address is built from that adapter's
             // address and mask.
-            string ethernetParameter = CrestronEthernetHelper.GetEthernetParameter(CrestronEthernetHelper.ETHERNET_PARAMETER_TO_GET.ETHERNET_GET_IP_ADDRESS, 0);
-            string[] array = ethernetParameter.Split(new char[]
-            {
-                '.'
-            });
-            string ethernetParameter2 = CrestronEthernetHelper.GetEthernetParameter(CrestronEthernetHelper.ETHERNET_PARAMETER_TO_GET.ETHERNET_GET_SUBNET_MASK, 0);
-            string[] array2 = ethernetParameter2.Split(new char[]
-            {
-                '.'
-            });
+            string adapterAddress = CrestronEthernetHelper.GetEthernetParameter(CrestronEthernetHelper.ETHERNET_PARAMETER_TO_GET.ETHERNET_GET_IP_ADDRESS, 0);
+            string[] octets = adapterAddress.Split('.');
+            string adapterMask = CrestronEthernetHelper.GetEthernetParameter(CrestronEthernetHelper.ETHERNET_PARAMETER_TO_GET.ETHERNET_GET_SUBNET_MASK, 0);
+            string[] maskOctets = adapterMask.Split('.');
             for (int index = 0; index < 4; index++)
             {
                 try
                 {
-                    byte maskByte = byte.Parse(array2[index]);
-                    byte addressByte = byte.Parse(array[index]);
+                    byte maskByte = byte.Parse(maskOctets[index]);
+                    byte addressByte = byte.Parse(octets[index]);
                     addressByte = (byte)(addressByte & maskByte | ~maskByte);
-                    array[index] = addressByte.ToString();
+                    octets[index] = addressByte.ToString();
                 }
                 catch (FormatException)
                 {
                     // Any octet that cannot be parsed falls back to 255, so the worst result is
                     // the limited broadcast address.
-                    array[index] = "255";
+                    octets[index] = "255";
                 }
             }
-            IPEndPoint remoteEndPoint = new IPEndPoint(IPAddress.Parse(string.Join(".", array)), BluOsDiscovery.DiscoveryPort);
-            byte[] array3 = new byte[] {
+            IPEndPoint remoteEndPoint = new IPEndPoint(IPAddress.Parse(string.Join(".", octets)), BluOsDiscovery.DiscoveryPort);
+            byte[] query = new byte[] {
                 6,
                 76,
                 83,
@@ -437,7 +431,7 @@ namespace solriRo
                     CrestronEnvironment.Sleep(BluOsDiscovery.retryDelays[attempt] + random.Next(250));
                     // If the listener was never created, this throws. The catch logs the error and
                     // stops the remaining attempts.
-                    BluOsDiscovery.listener.SendData(array3, array3.Length, remoteEndPoint);
+                    BluOsDiscovery.listener.SendData(query, query.Length, remoteEndPoint);
                 }
             }
             catch (Exception ex)

@@ -641,21 +641,21 @@ internal sealed class BluOsPlayer
         // String.Format runs even when nothing is written. Trace and any other unlisted level
         // reach only the verbose output, never ErrorLog.
         string message = String.Format(format, args);
-        string @as = String.Format("BluOS '{0}': {1}", GetName(), message);
+        string line = String.Format("BluOS '{0}': {1}", GetName(), message);
         if (IsVerbose())
         {
-            Logger.Write(@as, new object[0]);
+            Logger.Write(line, new object[0]);
         }
         switch (level)
         {
             case LogLevel.Information:
-                ErrorLog.Notice(@as);
+                ErrorLog.Notice(line);
                 break;
             case LogLevel.Warning:
-                ErrorLog.Warn(@as);
+                ErrorLog.Warn(line);
                 break;
             case LogLevel.Error:
-                ErrorLog.Error(@as);
+                ErrorLog.Error(line);
                 break;
         }
     }

@@ -120,65 +120,65 @@ namespace solriRo
             }
         }
 
-        public override string GetItemTitle(int a)
+        public override string GetItemTitle(int index)
         {
-            return session.GetItemTitle(a);
+            return session.GetItemTitle(index);
         }
 
         /// <summary>
         /// A context menu takes priority over a play URL in the hint text, matching the order
         /// HoldItem checks them.
         /// </summary>
-        public override string GetItemSubtitle(int a)
+        public override string GetItemSubtitle(int index)
         {
-            if (session.HasItemContextMenu(a))
+            if (session.HasItemContextMenu(index))
             {
                 return Translations.Lookup(client.translationLanguage, PlayerMessage.HoldForMore);
             }
 
-            return session.HasItemPlayUrl(a) ? Translations.Lookup(client.translationLanguage, PlayerMessage.HoldToPlayAll) : string.Empty;
+            return session.HasItemPlayUrl(index) ? Translations.Lookup(client.translationLanguage, PlayerMessage.HoldToPlayAll) : string.Empty;
         }
 
-        public override string GetItemImage(int a)
+        public override string GetItemImage(int index)
         {
-            return HasImages() ? session.GetItemImageUrl(a) : string.Empty;
+            return HasImages() ? session.GetItemImageUrl(index) : string.Empty;
         }
 
         /// <summary>
         /// Tap order is browse first, then play, then action; an item with both a browse key and a
         /// play URL opens as a folder on tap and plays only on hold.
         /// </summary>
-        public override void InvokeItem(int a)
+        public override void InvokeItem(int index)
         {
-            if (session.HasItemBrowseKey(a))
+            if (session.HasItemBrowseKey(index))
             {
-                menu.PushMenu(new BrowseListMenu(client, menu, session.GetItemTitle(a), session.GetItemBrowseKey(a), null));
+                menu.PushMenu(new BrowseListMenu(client, menu, session.GetItemTitle(index), session.GetItemBrowseKey(index), null));
             }
-            else if (session.HasItemPlayUrl(a))
+            else if (session.HasItemPlayUrl(index))
             {
-                session.PlayItem(a);
+                session.PlayItem(index);
             }
-            else if (session.HasItemAction(a))
+            else if (session.HasItemAction(index))
             {
-                session.RunItemAction(a);
+                session.RunItemAction(index);
             }
             else
             {
-                client.LogMessage(LogLevel.Warning, "Unable to invoke browse item '{0}'", session.GetItemTitle(a));
+                client.LogMessage(LogLevel.Warning, "Unable to invoke browse item '{0}'", session.GetItemTitle(index));
             }
         }
 
-        public override void HoldItem(int a)
+        public override void HoldItem(int index)
         {
-            if (session.HasItemContextMenu(a))
+            if (session.HasItemContextMenu(index))
             {
                 // The context-menu folder is opened with an empty query rather than null, unlike a
                 // normal browse.
-                menu.PushMenu(new BrowseListMenu(client, menu, session.GetItemTitle(a), session.GetItemContextMenuKey(a), string.Empty));
+                menu.PushMenu(new BrowseListMenu(client, menu, session.GetItemTitle(index), session.GetItemContextMenuKey(index), string.Empty));
             }
-            else if (session.HasItemPlayUrl(a))
+            else if (session.HasItemPlayUrl(index))
             {
-                session.PlayItem(a);
+                session.PlayItem(index);
             }
         }
 
@@ -204,9 +204,9 @@ namespace solriRo
         /// Opens the search results as a new page, using the text both as the title and as the
         /// query against this folder's search key.
         /// </summary>
-        public void OpenFolder(string a)
+        public void OpenFolder(string query)
         {
-            menu.PushMenu(new BrowseListMenu(client, menu, a, session.GetSearchKey(), a));
+            menu.PushMenu(new BrowseListMenu(client, menu, query, session.GetSearchKey(), query));
         }
         #endregion
     }

@@ -46,27 +46,27 @@ namespace solriRo
             return client.playQueue.GetLength();
         }
 
-        public override string GetItemTitle(int a)
+        public override string GetItemTitle(int index)
         {
-            return client.playQueue.GetItemTitle(a);
+            return client.playQueue.GetItemTitle(index);
         }
 
-        public override string GetItemSubtitle(int a)
+        public override string GetItemSubtitle(int index)
         {
-            return client.playQueue.GetItemSubtitle(a);
+            return client.playQueue.GetItemSubtitle(index);
         }
 
-        public override string GetItemImage(int a)
+        public override string GetItemImage(int index)
         {
-            return client.playQueue.GetItemImage(a);
+            return client.playQueue.GetItemImage(index);
         }
 
-        public override void InvokeItem(int a)
+        public override void InvokeItem(int index)
         {
-            client.playQueue.PlayItem(a);
+            client.playQueue.PlayItem(index);
         }
 
-        public override void HoldItem(int a)
+        public override void HoldItem(int index)
         {
         }
     }
@@ -99,11 +99,11 @@ namespace solriRo
         }
         #endregion
 
-        public override void InvokeItem(int a)
+        public override void InvokeItem(int index)
         {
-            int index = GetItemValue(a);
+            int value = GetItemValue(index);
 
-            switch (index)
+            switch (value)
             {
                 case 1:
                     // The confirmation carries cancel first and confirm second; the clear itself
@@ -169,19 +169,19 @@ namespace solriRo
             return client.presets.CountPresets();
         }
 
-        public override string GetItemTitle(int a)
+        public override string GetItemTitle(int index)
         {
-            return client.presets.GetPresetLabel(a);
+            return client.presets.GetPresetLabel(index);
         }
 
-        public override string GetItemImage(int a)
+        public override string GetItemImage(int index)
         {
-            return client.presets.GetPresetImage(a);
+            return client.presets.GetPresetImage(index);
         }
 
-        public override void InvokeItem(int a)
+        public override void InvokeItem(int index)
         {
-            client.presets.PlayPreset(a);
+            client.presets.PlayPreset(index);
         }
         #endregion
     }
@@ -208,16 +208,16 @@ namespace solriRo
             return string.Empty;
         }
 
-        public override void InvokeItem(int a)
+        public override void InvokeItem(int index)
         {
-            GetItemValue(a);
+            GetItemValue(index);
             client.LogMessage(LogLevel.Error, "The main menu isn't implemented yet");
         }
     }
 
     /// <summary>
     /// Root page: row 0 is always Presets and rows 1..n map to services 0..n-1, hence the +1 count
-    /// and the a - 1 offsets.
+    /// and the index - 1 offsets.
     /// </summary>
     internal class HomeMenu : MenuBase
     {
@@ -259,37 +259,37 @@ namespace solriRo
             return client.browse.CountServices() + 1;
         }
 
-        public override string GetItemTitle(int a)
+        public override string GetItemTitle(int index)
         {
-            return a == 0 ? Translations.Lookup(client.translationLanguage, PlayerMessage.Presets) : client.browse.GetServiceName(a - 1);
+            return index == 0 ? Translations.Lookup(client.translationLanguage, PlayerMessage.Presets) : client.browse.GetServiceName(index - 1);
         }
 
-        public override string GetItemImage(int a)
+        public override string GetItemImage(int index)
         {
-            return a == 0 ? client.FormUrl(@"/images/ci_mypresets.png") : client.browse.GetServiceImage(a - 1);
+            return index == 0 ? client.FormUrl(@"/images/ci_mypresets.png") : client.browse.GetServiceImage(index - 1);
         }
 
         /// <summary>
         /// A service with a browse key opens as a folder; otherwise it is played if it has a play
         /// URL, else only a warning is logged.
         /// </summary>
-        public override void InvokeItem(int a)
+        public override void InvokeItem(int index)
         {
-            if (0 == a)
+            if (0 == index)
             {
                 menu.PushMenu(new PresetsMenu(client, menu));
             }
-            else if (client.browse.HasBrowseKey(a - 1))
+            else if (client.browse.HasBrowseKey(index - 1))
             {
-                menu.PushMenu(new BrowseListMenu(client, menu, client.browse.GetServiceName(a - 1), client.browse.GetBrowseKey(a - 1), null));
+                menu.PushMenu(new BrowseListMenu(client, menu, client.browse.GetServiceName(index - 1), client.browse.GetBrowseKey(index - 1), null));
             }
-            else if (client.browse.HasPlayUrl(a - 1))
+            else if (client.browse.HasPlayUrl(index - 1))
             {
-                client.browse.PlayService(a - 1);
+                client.browse.PlayService(index - 1);
             }
             else
             {
-                client.LogMessage(LogLevel.Warning, "Unable to action service item {0}", client.browse.GetServiceName(a - 1));
+                client.LogMessage(LogLevel.Warning, "Unable to action service item {0}", client.browse.GetServiceName(index - 1));
             }
         }
         #endregion
@@ -335,12 +335,12 @@ namespace solriRo
         }
 
         /// <summary>Handle the length of the play queue</summary>
-        private void OnPlaylistLength(HttpClientResponse a)
+        private void OnPlaylistLength(HttpClientResponse response)
         {
             // A new length resets the highest requested row, so a fetch chain from before the
             // reload is not continued.
             requestedIndex = -1;
-            length = XmlHelper.ReadIntElement(BluOsPlayer.ReadContentUtf8(a), @"playlist/length");
+            length = XmlHelper.ReadIntElement(BluOsPlayer.ReadContentUtf8(response), @"playlist/length");
             // Notifying the panel of the length makes it ask for rows, which starts the ranged
             // fetches below.
             player.NotifyQueueUpdated(length);
@@ -351,36 +351,36 @@ namespace solriRo
             return length;
         }
 
-        public string GetItemTitle(int a)
+        public string GetItemTitle(int index)
         {
-            if (a < nItems())
+            if (index < nItems())
             {
-                return this.items[a].GetTitle();
+                return this.items[index].GetTitle();
             }
 
-            RequestItems(a);
+            RequestItems(index);
             return Translations.Lookup(player.GetLanguage(), PlayerMessage.Loading);
         }
 
-        public string GetItemSubtitle(int a)
+        public string GetItemSubtitle(int index)
         {
-            if (a < nItems())
+            if (index < nItems())
             {
-                return this.items[a].GetArtistAlbum();
+                return this.items[index].GetArtistAlbum();
             }
 
-            RequestItems(a);
+            RequestItems(index);
             return string.Empty;
         }
 
-        public string GetItemImage(int a)
+        public string GetItemImage(int index)
         {
-            if (a < nItems())
+            if (index < nItems())
             {
-                return this.items[a].GetArtwork();
+                return this.items[index].GetArtwork();
             }
 
-            RequestItems(a);
+            RequestItems(index);
             return string.Empty;
         }
 
@@ -389,13 +389,13 @@ namespace solriRo
         /// a call during a load only raises the target, and OnItemsReceived carries on until it is
         /// reached.
         /// </summary>
-        private void RequestItems(int a)
+        private void RequestItems(int index)
         {
             try
             {
                 // Under the lock, so two callers cannot both see no load and start the same range.
                 listLock.Enter();
-                requestedIndex = Math.Max(requestedIndex, Math.Min(a, length - 1));
+                requestedIndex = Math.Max(requestedIndex, Math.Min(index, length - 1));
                 if (loading)
                 {
                     return;
@@ -412,13 +412,13 @@ namespace solriRo
             player.GetPlaylistRange(nItems(), Math.Min(20, length - nItems()), OnItemsReceived);
         }
 
-        private void OnItemsReceived(HttpClientResponse a)
+        private void OnItemsReceived(HttpClientResponse response)
         {
             var previousCount = this.nItems();
 
             try
             {
-                XDocument document = XDocument.Parse(BluOsPlayer.ReadContentUtf8(a));
+                XDocument document = XDocument.Parse(BluOsPlayer.ReadContentUtf8(response));
 
                 XElement playlist = document.Element(@"playlist");
                 System.Collections.Generic.IEnumerable<XElement> songs = playlist.Elements(@"song");
@@ -496,31 +496,31 @@ namespace solriRo
         }
 
         /// <summary>Handle clicking on play</summary>
-        public void PlayItem(int a)
+        public void PlayItem(int index)
         {
-            if (a < nItems())
+            if (index < nItems())
             {
-                player.PlayQueueItem(this.items[a].GetId());
+                player.PlayQueueItem(this.items[index].GetId());
             }
         }
 
         /// <summary>Handle clicking on trash (remove from playqueue)</summary>
-        public void RemoveItem(int a)
+        public void RemoveItem(int index)
         {
             // Rows not yet loaded cannot be removed since their id is unknown.
-            if (a >= nItems())
+            if (index >= nItems())
             {
                 return;
             }
 
             // The delete is sent to the player before the local row is dropped; later rows shift
             // down by one locally.
-            player.DeleteQueueItem(this.items[a].GetId());
+            player.DeleteQueueItem(this.items[index].GetId());
 
             try
             {
                 listLock.Enter();
-                this.items.RemoveAt(a);
+                this.items.RemoveAt(index);
             }
             finally
             {
@@ -550,9 +550,9 @@ namespace solriRo
                 return id;
             }
 
-            public void SetId(int a)
+            public void SetId(int value)
             {
-                id = a;
+                id = value;
             }
 
             public string GetSongId()
@@ -560,9 +560,9 @@ namespace solriRo
                 return songId;
             }
 
-            public void SetSongId(string a)
+            public void SetSongId(string value)
             {
-                songId = a;
+                songId = value;
             }
 
             public string GetTitle()
@@ -570,9 +570,9 @@ namespace solriRo
                 return title;
             }
 
-            public void SetTitle(string a)
+            public void SetTitle(string value)
             {
-                title = a;
+                title = value;
             }
 
             public string GetArtistAlbum()
@@ -580,9 +580,9 @@ namespace solriRo
                 return artistAlbum;
             }
 
-            public void SetArtistAlbum(string a)
+            public void SetArtistAlbum(string value)
             {
-                artistAlbum = a;
+                artistAlbum = value;
             }
 
             public string GetArtwork()
@@ -590,9 +590,9 @@ namespace solriRo
                 return artwork;
             }
 
-            public void SetArtwork(string a)
+            public void SetArtwork(string value)
             {
-                artwork = a;
+                artwork = value;
             }
 
             public string GetFileName()
@@ -600,9 +600,9 @@ namespace solriRo
                 return fileName;
             }
 
-            public void SetFileName(string a)
+            public void SetFileName(string value)
             {
-                fileName = a;
+                fileName = value;
             }
         }
     }
@@ -649,14 +649,14 @@ namespace solriRo
         // This will handle the presets page
         // containing the currently configured presets
         //
-        private void OnPresets(HttpClientResponse a)
+        private void OnPresets(HttpClientResponse response)
         {
             try
             {
                 //
                 // Get the preset items and populate the preset list
                 //
-                XDocument document = XDocument.Parse(BluOsPlayer.ReadContentUtf8(a));
+                XDocument document = XDocument.Parse(BluOsPlayer.ReadContentUtf8(response));
                 XElement root = document.Element(@"presets");
                 System.Collections.Generic.IEnumerable<XElement> elements = root.Elements(@"preset");
                 if (elements != null)
@@ -747,7 +747,7 @@ namespace solriRo
 
         public string GetPresetImage(int index)
         {
-            string b;
+            string url;
 
             if (index >= CountPresets())
             {
@@ -757,14 +757,14 @@ namespace solriRo
             try
             {
                 listLock.Enter();
-                b = BluOsPlayer.BuildUrl(this.player.GetAddress().ToString(), this.player.GetPort(), this.presets[index].GetImageUrl());
+                url = BluOsPlayer.BuildUrl(this.player.GetAddress().ToString(), this.player.GetPort(), this.presets[index].GetImageUrl());
             }
             finally
             {
                 listLock.Leave();
             }
 
-            return b;
+            return url;
         }
 
         public void PlayPreset(int index)
@@ -793,9 +793,9 @@ namespace solriRo
                 return id;
             }
 
-            public void SetId(int a)
+            public void SetId(int value)
             {
-                id = a;
+                id = value;
             }
 
             public string GetName()
@@ -803,9 +803,9 @@ namespace solriRo
                 return name;
             }
 
-            public void SetName(string a)
+            public void SetName(string value)
             {
-                name = a;
+                name = value;
             }
 
             public string GetImageUrl()
@@ -813,9 +813,9 @@ namespace solriRo
                 return this.imageUrl;
             }
 
-            public void SetImageUrl(string a)
+            public void SetImageUrl(string value)
             {
-                this.imageUrl = a;
+                this.imageUrl = value;
             }
         }
     }
@@ -880,7 +880,7 @@ namespace solriRo
         // This will handle the streaming service page
         // containing current configured services
         //
-        private void OnServices(HttpClientResponse a)
+        private void OnServices(HttpClientResponse response)
         {
             bool notify = busy;
             busy = false;
@@ -889,7 +889,7 @@ namespace solriRo
                 //
                 // Get the browse items and populate the service list
                 //
-                XDocument document = XDocument.Parse(BluOsPlayer.ReadContentUtf8(a));
+                XDocument document = XDocument.Parse(BluOsPlayer.ReadContentUtf8(response));
                 XElement root = document.Element(@"browse");
                 System.Collections.Generic.IEnumerable<XElement> elements = root.Elements(@"item");
                 if (elements != null)
@@ -1003,9 +1003,9 @@ namespace solriRo
                 return name;
             }
 
-            public void SetName(string a)
+            public void SetName(string value)
             {
-                name = a;
+                name = value;
             }
 
             public string GetBrowseKey()
@@ -1013,9 +1013,9 @@ namespace solriRo
                 return browseKey;
             }
 
-            public void SetBrowseKey(string a)
+            public void SetBrowseKey(string value)
             {
-                browseKey = a;
+                browseKey = value;
             }
 
             public string GetImage()
@@ -1023,9 +1023,9 @@ namespace solriRo
                 return image;
             }
 
-            public void SetImage(string a)
+            public void SetImage(string value)
             {
-                image = a;
+                image = value;
             }
 
             public string GetPlayUrl()
@@ -1033,9 +1033,9 @@ namespace solriRo
                 return playUrl;
             }
 
-            public void SetPlayUrl(string a)
+            public void SetPlayUrl(string value)
             {
-                playUrl = a;
+                playUrl = value;
             }
         }
     }

@@ -31,22 +31,22 @@ namespace solriRo
             return false;
         }
 
-        public virtual string GetItemSubtitle(int a)
+        public virtual string GetItemSubtitle(int index)
         {
             return string.Empty;
         }
 
-        public virtual string GetItemImage(int a)
+        public virtual string GetItemImage(int index)
         {
             return string.Empty;
         }
 
-        public virtual int GetItemValue(int a)
+        public virtual int GetItemValue(int index)
         {
             return 0;
         }
 
-        public virtual void HoldItem(int a)
+        public virtual void HoldItem(int index)
         {
         }
 
@@ -66,7 +66,7 @@ namespace solriRo
 
         public abstract int GetItemCount();
 
-        public abstract string GetItemTitle(int a);
-        public abstract void InvokeItem(int a);
+        public abstract string GetItemTitle(int index);
+        public abstract void InvokeItem(int index);
     }
 }

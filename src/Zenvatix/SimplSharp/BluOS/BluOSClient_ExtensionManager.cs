@@ -946,19 +946,19 @@ namespace Zenvatix.SimplSharp.BluOS
         [CrpcMember("GetMenu")]
         public Dictionary<string, string> GetMenu(string uuid)
         {
-            Dictionary<string, string> function_result_3055092 = new Dictionary<string, string>();
+            Dictionary<string, string> result = new Dictionary<string, string>();
 
             // A null uuid makes ContainsKey throw ArgumentNullException.
             if (_InstanceNameLookupList.ContainsKey(uuid))
             {
-                function_result_3055092.Add("instanceName", _InstanceNameLookupList[uuid]);
+                result.Add("instanceName", _InstanceNameLookupList[uuid]);
             }
             else // generate a new session.
             {
                 // The new caller gets the menu that was prepared earlier. This freshly created
                 // menu becomes the one waiting for the next caller.
                 BluOSMediaPlayerMenu newPlayerMenu = new BluOSMediaPlayerMenu(this);
-                function_result_3055092.Add("instanceName", _NewInstanceName);
+                result.Add("instanceName", _NewInstanceName);
                 // Later calls with this uuid return the same name from the lookup branch.
                 _InstanceNameLookupList.Add(uuid, _NewInstanceName);
                 _InstanceList.Add(newPlayerMenu);
@@ -967,7 +967,7 @@ namespace Zenvatix.SimplSharp.BluOS
                 _NewInstanceName = newPlayerMenu.Name;
                 _ObjConnection.AddChildObject<BluOSMediaPlayerMenu>(newPlayerMenu, newPlayerMenu.Name, _CrpcServerName, true);
             }
-            return function_result_3055092;
+            return result;
         }
 
         /// <summary>

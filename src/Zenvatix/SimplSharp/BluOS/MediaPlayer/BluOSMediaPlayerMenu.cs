@@ -98,8 +98,7 @@ public class BluOSMediaPlayerMenu : IMenu
         internal void PopMenu()
         {
             menuStack.Pop();
-            var _peek = menuStack.Peek();
-            ShowMenu(_peek);
+            ShowMenu(menuStack.Peek());
         }
 
         private void ShowMenu(MenuBase menu)
