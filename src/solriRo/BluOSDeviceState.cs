@@ -668,7 +668,7 @@ namespace solriRo
 									{
 										// The number is cast straight to ActionState with no range
 										// check.
-										condState = (ActionState)(int.Parse(loveState));
+										condState = (ActionState)int.Parse(loveState);
 									}
 								}
 								catch(FormatException)
@@ -693,7 +693,7 @@ namespace solriRo
 								{
 									if (!string.IsNullOrEmpty(banState))
 									{
-										condState = (ActionState)(int.Parse(banState));
+										condState = (ActionState)int.Parse(banState);
 									}
 								}
 								catch(FormatException)
@@ -1031,7 +1031,7 @@ namespace solriRo
 		private ushort GetVolumePercent(int volumePercent)
 		{
 			SetVolumeFixed(volumePercent < 0);
-			return (ushort)Math.Max(0, volumePercent * (int)ushort.MaxValue / 100);
+			return (ushort)Math.Max(0, volumePercent * ushort.MaxValue / 100);
 		}
 	}
 }

@@ -22,7 +22,7 @@ var root = doc.Element("SyncStatus");
 var valueAttrib = root.Attribute("icon");
 // The icon URL comes from BluOsPlayer.BuildUrl over the address, port and icon attribute, empty
 // when the attribute is missing.
-this.IconUrl(BluOsPlayer.BuildUrl(ip.ToString(), (int)port, valueAttrib != null ? valueAttrib.Value : string.Empty));
+this.IconUrl(BluOsPlayer.BuildUrl(ip.ToString(), port, valueAttrib != null ? valueAttrib.Value : string.Empty));
 valueAttrib = root.Attribute("modelName");
 this.ModelName(valueAttrib != null ? valueAttrib.Value : string.Empty);
 valueAttrib = root.Attribute("name");

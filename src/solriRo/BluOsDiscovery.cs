@@ -180,15 +180,13 @@ namespace solriRo
                             break;
                         }
                     }
-                    CrestronConsole.PrintLine(" {0,-20} | {1,-8} | {2,-8} | {3,-20} | {4,-16} |  {5}", new object[]
-                    {
+                    CrestronConsole.PrintLine(" {0,-20} | {1,-8} | {2,-8} | {3,-20} | {4,-16} |  {5}",
                         device.GetName(),
                         device.GetModel(),
                         device.GetVersion(),
                         device.GetMac(),
                         device.GetHostAddress().ToString(),
-                        registered ? "Y" : "N"
-                    });
+                        registered ? "Y" : "N");
                 }
                 CrestronConsole.PrintLine("----------------------+----------+----------+----------------------+------------------+-----");
             }
@@ -229,28 +227,24 @@ namespace solriRo
                     {
                         return;
                     }
-                    recDict.Add("MAC", string.Format("{0:X2}:{1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}", new object[]
-                    {
+                    recDict.Add("MAC", string.Format("{0:X2}:{1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}",
                         data[BluOsDiscovery.MacOffset + 1],
                         data[BluOsDiscovery.MacOffset + 2],
                         data[BluOsDiscovery.MacOffset + 3],
                         data[BluOsDiscovery.MacOffset + 4],
                         data[BluOsDiscovery.MacOffset + 5],
-                        data[BluOsDiscovery.MacOffset + 6]
-                    }));
+                        data[BluOsDiscovery.MacOffset + 6]));
                     // The byte at offset 15 is the address length. Only 4-byte IPv4 addresses are
                     // accepted.
                     if (data[BluOsDiscovery.IpOffset] != 4)
                     {
                         return;
                     }
-                    recDict.Add("IP", string.Format("{0}.{1}.{2}.{3}", new object[]
-                    {
+                    recDict.Add("IP", string.Format("{0}.{1}.{2}.{3}",
                         data[BluOsDiscovery.IpOffset + 1],
                         data[BluOsDiscovery.IpOffset + 2],
                         data[BluOsDiscovery.IpOffset + 3],
-                        data[BluOsDiscovery.IpOffset + 4]
-                    }));
+                        data[BluOsDiscovery.IpOffset + 4]));
                     // From offset 24 on, each record is a length byte followed by that many UTF-8
                     // bytes. Records come in pairs, key then value.
                     int offset = BluOsDiscovery.TxtOffset;
@@ -281,15 +275,13 @@ namespace solriRo
                         {
                             if (BluOsDiscovery.IsDebugLogging())
                             {
-                                CrestronConsole.PrintLine("{0}: Updating player info: {1} at {2}, {3}, {4}, {5}", new object[]
-                                {
+                                CrestronConsole.PrintLine("{0}: Updating player info: {1} at {2}, {3}, {4}, {5}",
                                     LogPrefix,
                                     recDict["name"],
                                     recDict["IP"],
                                     recDict["MAC"],
                                     recDict["model"],
-                                    recDict["version"]
-                                });
+                                    recDict["version"]);
                             }
                             DeviceInfo existing = devices[name];
                             // Each field is written only when its value has changed. The same
@@ -317,15 +309,13 @@ namespace solriRo
                         {
                             if (BluOsDiscovery.IsDebugLogging())
                             {
-                                CrestronConsole.PrintLine("{0}: Adding player info: {1} at {2}, {3}, {4}, {5}", new object[]
-                                {
+                                CrestronConsole.PrintLine("{0}: Adding player info: {1} at {2}, {3}, {4}, {5}",
                                     LogPrefix,
                                     recDict["name"],
                                     recDict["IP"],
                                     recDict["MAC"],
                                     recDict["model"],
-                                    recDict["version"]
-                                });
+                                    recDict["version"]);
                             }
                             DeviceInfo device = new DeviceInfo();
                             device.SetName(recDict["name"]);
@@ -356,11 +346,7 @@ namespace solriRo
             }
             catch (Exception ex)
             {
-                ErrorLog.Error("{0}: Error decoding discovery packet - {1}", new object[]
-                {
-                    LogPrefix,
-                    ex.Message
-                });
+                ErrorLog.Error("{0}: Error decoding discovery packet - {1}", LogPrefix, ex.Message);
             }
         }
         ///<summary> 
@@ -371,10 +357,7 @@ namespace solriRo
         {
             if (BluOsDiscovery.IsDebugLogging())
             {
-                CrestronConsole.PrintLine("{0}: Sending discovery packet", new object[]
-                {
-                    LogPrefix
-                });
+                CrestronConsole.PrintLine("{0}: Sending discovery packet", LogPrefix);
             }
             // Uses adapter 0 only. The directed broadcast address is built from that adapter's
             // address and mask.
@@ -420,10 +403,7 @@ namespace solriRo
                 {
                     if (BluOsDiscovery.IsDebugLogging())
                     {
-                        CrestronConsole.PrintLine("{0}: Sending discovery packet NOW", new object[]
-                        {
-                            LogPrefix
-                        });
+                        CrestronConsole.PrintLine("{0}: Sending discovery packet NOW", LogPrefix);
                     }
                     // A new Random is created on each pass. It is only used for the jitter added
                     // to the delay.
@@ -438,11 +418,7 @@ namespace solriRo
             {
                 // Send errors are only logged. Callers are not told that the broadcast did not go
                 // out.
-                ErrorLog.Error("{0}: Error sending discovery packet - {1}", new object[]
-                {
-                    LogPrefix,
-                    ex.Message
-                });
+                ErrorLog.Error("{0}: Error sending discovery packet - {1}", LogPrefix, ex.Message);
             }
         }
         /// <summary>

@@ -147,29 +147,29 @@ internal sealed class BluOsPlayer
         this.address = hostAddress;
         this.port = (ushort)(DefaultPort + portOffset);
         this.client = owner;
-        if ((commandClient == null))
+        if (commandClient == null)
         {
             CreateCommandClient();
         }
-        if ((commandTimer == null))
+        if (commandTimer == null)
         {
             commandTimer = new CTimer(new CTimerCallbackFunction(OnCommandTimer), -1);
         }
-        if ((commandEvent == null))
+        if (commandEvent == null)
         {
             // Created signalled, with auto-reset, so the first command passes Wait at once and
             // each later Wait consumes the signal.
             commandEvent = new CEvent(true, true);
         }
-        if ((volumeClient == null))
+        if (volumeClient == null)
         {
             CreateVolumeClient();
         }
-        if ((volumeTimer == null))
+        if (volumeTimer == null)
         {
             volumeTimer = new CTimer(new CTimerCallbackFunction(OnVolumeTimer), -1);
         }
-        if ((volumeEvent == null))
+        if (volumeEvent == null)
         {
             volumeEvent = new CEvent(true, true);
         }
@@ -207,7 +207,7 @@ internal sealed class BluOsPlayer
     
     private bool DispatchCommand(string path, ResponseHandler callback)
     {
-        if ((this.commandClient != null))
+        if (this.commandClient != null)
         {
             try
             {
@@ -223,21 +223,20 @@ internal sealed class BluOsPlayer
                 request.RequestType = RequestType.Get;
                 request.Url.Parse(BluOsPlayer.BuildUrl(this.address.ToString(), this.port, path));
                 // The keep-alive header is only added on OS major version 2 or later.
-                if ((CrestronEnvironment.OSVersion.Version.Major >= 2))
+                if (CrestronEnvironment.OSVersion.Version.Major >= 2)
                 {
                     request.Header.AddHeader(new HttpHeader("Connection", "keep-alive"));
                 }
                 request.Header.AddHeader(new HttpHeader("Accept-Language", GetAcceptLanguage()));
                 HttpClient.DISPATCHASYNC_ERROR result = this.commandClient.DispatchAsyncEx(request, this.OnCommandResponse, state);
-                if ((result == HttpClient.DISPATCHASYNC_ERROR.SUCCESS))
+                if (result == HttpClient.DISPATCHASYNC_ERROR.SUCCESS)
                 {
                     return true;
                 }
             }
             catch (Exception ex)
             {
-                Log(LogLevel.Error, "HTTP API Error - {0} from {1}", new object[] {
-                            ex.Message, path});
+                Log(LogLevel.Error, "HTTP API Error - {0} from {1}", ex.Message, path);
             }
             // Any dispatch failure or exception replaces the client and marks the player
             // disconnected before returning false.
@@ -246,7 +245,7 @@ internal sealed class BluOsPlayer
         }
         else
         {
-            Log(LogLevel.Warning, ("BluOS: A command was attempted on an uninitialised client: " + path), new object[0]);
+            Log(LogLevel.Warning, "BluOS: A command was attempted on an uninitialised client: " + path);
         }
         return false;
     }
@@ -259,48 +258,41 @@ internal sealed class BluOsPlayer
     /// </summary>
     private void OnCommandResponse(HttpClientResponse response, HTTP_CALLBACK_ERROR error, object userObject)
     {
-        RequestState state = (userObject as RequestState);
-        if ((error == HTTP_CALLBACK_ERROR.COMPLETED))
+        RequestState state = userObject as RequestState;
+        if (error == HTTP_CALLBACK_ERROR.COMPLETED)
         {
-            if (((response.Code >= 100)
-                        && (response.Code <= 299)))
+            if (response.Code >= 100 && response.Code <= 299)
             {
-                Log(LogLevel.Trace, "'{0}' returned '{1}'", new object[] {
-                            state.Path, BluOsPlayer.ReadContentUtf8(response)});
+                Log(LogLevel.Trace, "'{0}' returned '{1}'", state.Path, BluOsPlayer.ReadContentUtf8(response));
                 SetConnected(true);
-                if ((state.Callback != null))
+                if (state.Callback != null)
                 {
                     state.Callback(response);
                 }
             }
             else
             {
-                Log(LogLevel.Information, "Call ({0}) failed with '{1}' and '{2}'.", new object[] {
-                            state.Path, response.Code, (String.IsNullOrEmpty(response.ContentString) ? "<No Content>" : response.ContentString)});
-                if (((response.Code == 400)
-                            || ((response.Code >= 500)
-                            && (response.Code <= 599))))
+                Log(LogLevel.Information, "Call ({0}) failed with '{1}' and '{2}'.", state.Path, response.Code, (String.IsNullOrEmpty(response.ContentString) ? "<No Content>" : response.ContentString));
+                if (response.Code == 400 || (response.Code >= 500 && response.Code <= 599))
                 {
                     // retryCount is shared by the whole player, so commands that overlap draw on
                     // the same budget.
                     retryCount++;
-                    if ((retryCount <= MaxRetries))
+                    if (retryCount <= MaxRetries)
                     {
                         if (IsVerbose())
                         {
-                            Log(LogLevel.Information, "Retrying ({0}/{1})...", new object[] {
-                                        retryCount, MaxRetries});
+                            Log(LogLevel.Information, "Retrying ({0}/{1})...", retryCount, MaxRetries);
                         }
                         DispatchCommand(state.Path, state.Callback);
                         return;
                     }
                 }
-                else if ((response.Code == 404))
+                else if (response.Code == 404)
                 {
-                    Log(LogLevel.Trace, "'{0}' returned NOT FOUND '{1}'", new object[] {
-                                state.Path, BluOsPlayer.ReadContentUtf8(response)});
+                    Log(LogLevel.Trace, "'{0}' returned NOT FOUND '{1}'", state.Path, BluOsPlayer.ReadContentUtf8(response));
                     SetConnected(true);
-                    if ((state.Callback != null))
+                    if (state.Callback != null)
                     {
                         state.Callback(response);
                     }
@@ -311,14 +303,12 @@ internal sealed class BluOsPlayer
         {
             CreateCommandClient();
             this.retryCount++;
-            Log(LogLevel.Trace, "New client... Retries = '{0}'", new object[] {
-                        retryCount});
-            if ((retryCount <= MaxRetries))
+            Log(LogLevel.Trace, "New client... Retries = '{0}'", retryCount);
+            if (retryCount <= MaxRetries)
             {
                 if (IsVerbose())
                 {
-                    Log(LogLevel.Information, "Retrying ({0}/{1})...", new object[] {
-                                retryCount, MaxRetries});
+                    Log(LogLevel.Information, "Retrying ({0}/{1})...", retryCount, MaxRetries);
                 }
                 DispatchCommand(state.Path, state.Callback);
                 return;
@@ -374,7 +364,7 @@ internal sealed class BluOsPlayer
         // Sends only when the level changes. A send that fails resets VolumeLevel, so the same level
         // can be asked for again. VolumeLevel is public, so code that writes it directly can
         // suppress the next SetVolume with the same value.
-        if ((VolumeLevel != level))
+        if (VolumeLevel != level)
         {
             VolumeLevel = level;
             return SendVolumeCommand(string.Format("/Volume?level={0}", level));
@@ -384,7 +374,7 @@ internal sealed class BluOsPlayer
     
     public bool SetRepeat(BluOsDeviceState.RepeatMode mode)
     {
-        return SendCommand(string.Format("/Repeat?state={0}", ((int)(mode))), null);
+        return SendCommand(string.Format("/Repeat?state={0}", (int)mode), null);
     }
     
     public bool SetShuffle(bool shuffle)
@@ -403,13 +393,11 @@ internal sealed class BluOsPlayer
     /// </summary>
     public bool SkipTrack(bool love)
     {
-        if ((love
-                    && !string.IsNullOrEmpty(deviceState.GetLoveUrl())))
+        if (love && !string.IsNullOrEmpty(deviceState.GetLoveUrl()))
         {
             return SendCommand(deviceState.GetLoveUrl(), null);
         }
-        else if ((!(love)
-                    && !string.IsNullOrEmpty(deviceState.GetBanUrl())))
+        else if (!love && !string.IsNullOrEmpty(deviceState.GetBanUrl()))
         {
             return SendCommand(deviceState.GetBanUrl(), null);
         }
@@ -424,8 +412,7 @@ internal sealed class BluOsPlayer
     public bool GetPlaylistRange(int start, int count, ResponseHandler callback)
     {
         // The end index is inclusive. Start 10 with count 5 requests items 10 to 14.
-        return SendCommand(string.Format("/Playlist?start={0}&end={1}", start, ((start + count)
-                            - 1)), callback);
+        return SendCommand(string.Format("/Playlist?start={0}&end={1}", start, start + count - 1), callback);
     }
     /// <summary>
     ///  <para>Fires off a message to tell the player to update the playQueue</para>
@@ -524,7 +511,7 @@ internal sealed class BluOsPlayer
         HttpClientRequest request = new HttpClientRequest();
         request.RequestType = RequestType.Get;
         request.Url.Parse(BluOsPlayer.BuildUrl(this.address.ToString(), this.port, path));
-        if ((CrestronEnvironment.OSVersion.Version.Major >= 2))
+        if (CrestronEnvironment.OSVersion.Version.Major >= 2)
         {
             request.Header.AddHeader(new HttpHeader("Connection", "keep-alive"));
         }
@@ -532,15 +519,14 @@ internal sealed class BluOsPlayer
         try
         {
             HttpClient.DISPATCHASYNC_ERROR result = volumeClient.DispatchAsync(request, this.OnVolumeResponse);
-            if ((result == HttpClient.DISPATCHASYNC_ERROR.SUCCESS))
+            if (result == HttpClient.DISPATCHASYNC_ERROR.SUCCESS)
             {
                 return true;
             }
         }
         catch (Exception ex)
         {
-            Log(LogLevel.Error, "Volume API Error - {0} from {1}", new object[] {
-                        ex.Message, path});
+            Log(LogLevel.Error, "Volume API Error - {0} from {1}", ex.Message, path);
             SetConnected(false);
         }
         CreateVolumeClient();
@@ -556,9 +542,9 @@ internal sealed class BluOsPlayer
     
     private void OnVolumeResponse(HttpClientResponse response, HTTP_CALLBACK_ERROR error)
     {
-        if ((error == HTTP_CALLBACK_ERROR.COMPLETED))
+        if (error == HTTP_CALLBACK_ERROR.COMPLETED)
         {
-            if ((response.Code == 200))
+            if (response.Code == 200)
             {
                 try
                 {
@@ -594,17 +580,13 @@ internal sealed class BluOsPlayer
     
     public static string BuildUrl(string host, int port, string path)
     {
-        if ((path.StartsWith("http") == true))
+        if (path.StartsWith("http"))
         {
             return path;
         }
         else
         {
-            return ("http://" 
-                        + (host 
-                        + (":" 
-                        + (port 
-                        + path))));
+            return "http://" + host + ":" + port + path;
         }
     }
     /// <summary>
@@ -644,7 +626,7 @@ internal sealed class BluOsPlayer
         string line = String.Format("BluOS '{0}': {1}", GetName(), message);
         if (IsVerbose())
         {
-            Logger.Write(line, new object[0]);
+            Logger.Write(line);
         }
         switch (level)
         {
@@ -663,8 +645,7 @@ internal sealed class BluOsPlayer
     private void SetConnected(bool isConnected)
     {
         // The retry count is reset and the owner is notified only when the state actually flips.
-        if ((isConnected == connected) 
-                    == false)
+        if (isConnected != connected)
         {
             connected = isConnected;
             try
@@ -674,13 +655,12 @@ internal sealed class BluOsPlayer
             }
             catch (Exception ex)
             {
-                Log(LogLevel.Error, ("Problem reporting connection state changed: " + ex.Message), new object[0]);
+                Log(LogLevel.Error, "Problem reporting connection state changed: " + ex.Message);
             }
         }
         // Every report of being disconnected, repeated or not, forces a full status refresh and
         // clears syncReceived.
-        if ((isConnected 
-                    == false))
+        if (!isConnected)
         {
             deviceState.ForceRefresh();
             syncReceived = false;
@@ -690,7 +670,7 @@ internal sealed class BluOsPlayer
     private void StartLongPoll()
     {
         // Guards against starting a second poll thread when Connect is called more than once.
-        if ((longPollRunning == false))
+        if (!longPollRunning)
         {
             longPollRunning = true;
             CrestronInvoke.BeginInvoke(LongPollThread);
@@ -704,28 +684,28 @@ internal sealed class BluOsPlayer
     /// </summary>
     private void LongPollThread(object userObject)
     {
-        Log(LogLevel.Information, "LongPoll: Starting Long Poll thread...", new object[0]);
+        Log(LogLevel.Information, "LongPoll: Starting Long Poll thread...");
         while (longPollRunning)
         {
             using (HttpClient pollClient = new HttpClient())
             {
                 pollClient.TimeoutEnabled = true;
                 pollClient.EnableNagle = true;
-                pollClient.Timeout = (LongPollTimeout + LongPollTimeoutMargin);
+                pollClient.Timeout = LongPollTimeout + LongPollTimeoutMargin;
                 pollClient.UserAgent = "ZenvatixMSM/1.0";
                 HttpClientRequest request = new HttpClientRequest();
                 request.RequestType = RequestType.Get;
                 // The first poll, or one made after a status with no etag, has no etag and returns
                 // at once.
-                if ((string.IsNullOrEmpty(this.etag) == true))
+                if (string.IsNullOrEmpty(this.etag))
                 {
-                    request.Url.Parse(BluOsPlayer.BuildUrl(this.address.ToString(), this.port, String.Format(("{0}" + "?timeout={1}"), "/Status", LongPollTimeout)));
+                    request.Url.Parse(BluOsPlayer.BuildUrl(this.address.ToString(), this.port, String.Format("{0}?timeout={1}", "/Status", LongPollTimeout)));
                 }
                 else
                 {
-                    request.Url.Parse(BluOsPlayer.BuildUrl(this.address.ToString(), this.port, String.Format(("{0}" + ("?timeout={1}" + "&etag={2}")), "/Status", LongPollTimeout, this.etag)));
+                    request.Url.Parse(BluOsPlayer.BuildUrl(this.address.ToString(), this.port, String.Format("{0}?timeout={1}&etag={2}", "/Status", LongPollTimeout, this.etag)));
                 }
-                if ((CrestronEnvironment.OSVersion.Version.Major >= 2))
+                if (CrestronEnvironment.OSVersion.Version.Major >= 2)
                 {
                     request.Header.AddHeader(new HttpHeader("Connection", "keep-alive"));
                 }
@@ -733,7 +713,7 @@ internal sealed class BluOsPlayer
                 try
                 {
                     HttpClientResponse response = pollClient.Dispatch(request);
-                    if ((response.Code == 200))
+                    if (response.Code == 200)
                     {
                         this.etag = XmlHelper.ReadStringAttribute(BluOsPlayer.ReadContentUtf8(response), "status", "etag");
                         SetConnected(true);
@@ -758,7 +738,7 @@ internal sealed class BluOsPlayer
                 }
             }
         }
-        Log(LogLevel.Information, "LongPoll: Terminating Long Poll thread", new object[0]);
+        Log(LogLevel.Information, "LongPoll: Terminating Long Poll thread");
     }
     /// <summary>
     ///  <para>Player Sync Status</para>
@@ -773,7 +753,7 @@ internal sealed class BluOsPlayer
         BluOsDeviceInformation state = new BluOsDeviceInformation(this.address, this.port, BluOsPlayer.ReadContentUtf8(response));
         // This check is always true after a constructor call, so syncReceived is set for every
         // sync reply.
-        if ((state != null))
+        if (state != null)
         {
             syncReceived = true;
             client.ApplyDeviceInfo(state);

@@ -421,7 +421,7 @@ namespace solriRo
                 XDocument document = XDocument.Parse(BluOsPlayer.ReadContentUtf8(response));
 
                 XElement playlist = document.Element(@"playlist");
-                System.Collections.Generic.IEnumerable<XElement> songs = playlist.Elements(@"song");
+                IEnumerable<XElement> songs = playlist.Elements(@"song");
                 if (songs != null)
                 {
                     try
@@ -658,7 +658,7 @@ namespace solriRo
                 //
                 XDocument document = XDocument.Parse(BluOsPlayer.ReadContentUtf8(response));
                 XElement root = document.Element(@"presets");
-                System.Collections.Generic.IEnumerable<XElement> elements = root.Elements(@"preset");
+                IEnumerable<XElement> elements = root.Elements(@"preset");
                 if (elements != null)
                 {
                     try
@@ -891,7 +891,7 @@ namespace solriRo
                 //
                 XDocument document = XDocument.Parse(BluOsPlayer.ReadContentUtf8(response));
                 XElement root = document.Element(@"browse");
-                System.Collections.Generic.IEnumerable<XElement> elements = root.Elements(@"item");
+                IEnumerable<XElement> elements = root.Elements(@"item");
                 if (elements != null)
                 {
                     try

@@ -1,4 +1,5 @@
 using Zenvatix.SimplSharp.BluOS;
+using Zenvatix.SimplSharp.BluOS.MediaPlayer;
 namespace solriRo
 {
     internal abstract class OptionMenuBase : MenuBase
@@ -6,7 +7,7 @@ namespace solriRo
         protected string[] label;
         protected string[] status;
         protected int[] indices;
-        public OptionMenuBase(global::Zenvatix.SimplSharp.BluOS.BluOSClient client, global::Zenvatix.SimplSharp.BluOS.MediaPlayer.BluOSMediaPlayerMenu menu) : base(client, menu)
+        public OptionMenuBase(BluOSClient client, BluOSMediaPlayerMenu menu) : base(client, menu)
         {
         }
         private static readonly string[] menuNames = new string[] { "BackToTop" };

@@ -28,10 +28,7 @@ internal static class XmlHelper
                 }
                 catch
                 {
-                    Crestron.SimplSharp.ErrorLog.Error((("XmlHelper: Attribute is not an int - '" 
-                                        + (path 
-                                        + (", " 
-                                        + (attribute + "'"))))));
+                    Crestron.SimplSharp.ErrorLog.Error("XmlHelper: Attribute is not an int - '" + path + ", " + attribute + "'");
                     return 0;
                 }
             }
@@ -60,10 +57,7 @@ internal static class XmlHelper
                 }
                 catch
                 {
-                    Crestron.SimplSharp.ErrorLog.Error((("XmlHelper: Attribute is not a double - '" 
-                                        + (path 
-                                        + (", " 
-                                        + (attribute + "'"))))));
+                    Crestron.SimplSharp.ErrorLog.Error("XmlHelper: Attribute is not a double - '" + path + ", " + attribute + "'");
                     return 0d;
                 }
             }
@@ -110,7 +104,7 @@ internal static class XmlHelper
             }
             catch (Exception)
             {
-                Crestron.SimplSharp.ErrorLog.Error(("XmlHelper: Element is not an int - '" + (path + "'")));
+                Crestron.SimplSharp.ErrorLog.Error("XmlHelper: Element is not an int - '" + path + "'");
                 return 0;
             }
         }
@@ -131,7 +125,7 @@ internal static class XmlHelper
             }
             catch (Exception)
             {
-                Crestron.SimplSharp.ErrorLog.Error(("XmlHelper: Element is not a double - '" + (path + "'")));
+                Crestron.SimplSharp.ErrorLog.Error("XmlHelper: Element is not a double - '" + path + "'");
                 return 0d;
             }
         }
@@ -152,7 +146,7 @@ internal static class XmlHelper
             }
             catch (Exception)
             {
-                Crestron.SimplSharp.ErrorLog.Error(("XmlHelper: Element is not text - '" + (path + "'")));
+                Crestron.SimplSharp.ErrorLog.Error("XmlHelper: Element is not text - '" + path + "'");
                 return string.Empty;
             }
         }
@@ -175,15 +169,12 @@ internal static class XmlHelper
             do
             {
             }
-            while ((reader.Read() 
-                        && ((reader.NodeType != XmlNodeType.Element) 
-                        || ((reader.NodeType == XmlNodeType.Element) 
-                        && (reader.Name != part)))));
+            while (reader.Read()
+                        && (reader.NodeType != XmlNodeType.Element || reader.Name != part));
         }
         // The match is confirmed by the reader's final position. If the reader runs out before the
         // last name is found, the result is false.
-        if (((reader.NodeType == XmlNodeType.Element) 
-                    && (reader.Name == parts[(parts.Length - 1)])))
+        if (reader.NodeType == XmlNodeType.Element && reader.Name == parts[parts.Length - 1])
         {
             return true;
         }

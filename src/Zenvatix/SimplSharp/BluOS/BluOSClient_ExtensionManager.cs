@@ -917,7 +917,7 @@ namespace Zenvatix.SimplSharp.BluOS
         {
             // Steps 15 s forward, capped at the track length. Example: 200 on a 210 s track gives
             // 210. While no length has been received _TrackTime is 0, so the target is 0.
-            this._BluOSApi.SeekTo(Math.Min((int)_TrackTime, _ElapsedSec + 15));
+            this._BluOSApi.SeekTo(Math.Min(_TrackTime, _ElapsedSec + 15));
             return true;
         }
 
@@ -1080,7 +1080,7 @@ namespace Zenvatix.SimplSharp.BluOS
                 }
                 catch (Exception)
                 {
-                    this._BluOSApi.Log(LogLevel.Error, "Failed BluOS Status Message event", new object[0]);
+                    this._BluOSApi.Log(LogLevel.Error, "Failed BluOS Status Message event");
                 }
             }
         }
@@ -1274,7 +1274,7 @@ namespace Zenvatix.SimplSharp.BluOS
             // connected means both are false, so "OFFLINE" is logged.
             if (this.OfflineState == connected)
             {
-                this.LogMessage(LogLevel.Notice, "BluOS: Player connection: '{0}'", new object[] { (connected ? "ONLINE" : "OFFLINE") });
+                this.LogMessage(LogLevel.Notice, "BluOS: Player connection: '{0}'", connected ? "ONLINE" : "OFFLINE");
             }
 
             if (UpdateConnectionState != null)
@@ -1305,7 +1305,7 @@ namespace Zenvatix.SimplSharp.BluOS
         public void Debug(ushort dbgOn)
         {
             // Any nonzero value turns debug on.
-            this.DebugIsOn = dbgOn != 0 ? true : false;
+            this.DebugIsOn = dbgOn != 0;
             _BluOSApi.SetVerbose(this.DebugIsOn);
 
             CrestronConsole.PrintLine("'{0}:{1}' BluOS Debug: {2}", _BluOSApi.GetName(), this.HostPort, this.DebugIsOn);

@@ -54,7 +54,7 @@ namespace Zenvatix.SimplSharp.BluOS
             {
                 // The bare catch also catches a failure inside Connect, which then registers the
                 // same text for discovery.
-                this.LogMessage(LogLevel.Notice, "BluOS Registering for discovery: {0} (Zone {1})", new object[] { nameOrIp, zone });
+                this.LogMessage(LogLevel.Notice, "BluOS Registering for discovery: {0} (Zone {1})", nameOrIp, zone);
                 BluOsDiscovery.Subscribe(this, nameOrIp, new ItemCallback(this.OnPlayerDiscovered));
             }
         }
@@ -239,13 +239,13 @@ namespace Zenvatix.SimplSharp.BluOS
 
             if ((state.GetChangeFlags() & BluOsDeviceState.ChangeFlags.PlayQueue) != 0)
             {
-                LogMessage(LogLevel.Debug, "DeviceState: PlayQueue has changed", new object[0]);
+                LogMessage(LogLevel.Debug, "DeviceState: PlayQueue has changed");
                 this.playQueue.Reload();
             }
 
             if ((state.GetChangeFlags() & BluOsDeviceState.ChangeFlags.Presets) != 0)
             {
-                LogMessage(LogLevel.Debug, "DeviceState: Preset has changed - according to ", new object[0]);
+                LogMessage(LogLevel.Debug, "DeviceState: Preset has changed - according to ");
                 this.presets.Refresh();
             }
 
@@ -520,7 +520,7 @@ namespace Zenvatix.SimplSharp.BluOS
             }
             else
             {
-                this.LogMessage(LogLevel.Warning, "Requested non-existant Preset ID '{0}'", new object[] { presetId });
+                this.LogMessage(LogLevel.Warning, "Requested non-existant Preset ID '{0}'", presetId);
             }
         }
 

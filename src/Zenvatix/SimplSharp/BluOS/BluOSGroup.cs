@@ -82,7 +82,7 @@ namespace Zenvatix.SimplSharp.BluOS
         {
             get
             {
-                return (ushort)(_grpSize);
+                return (ushort)_grpSize;
             }
             
         }
@@ -126,7 +126,7 @@ namespace Zenvatix.SimplSharp.BluOS
                     {
                         csect.Enter();
                         _groupName = e.GetGroupName();
-                        _grpActive = !(e.GetMembers() == null);
+                        _grpActive = e.GetMembers() != null;
                         // The size counts the leader as well: two members give a size of 3. No
                         // member list means no active group and a size of 0.
                         _grpSize = e.GetMembers() != null ? e.GetMembers().Count + 1 : 0;
@@ -186,7 +186,7 @@ namespace Zenvatix.SimplSharp.BluOS
         
         public void AddPlayer(ushort playerIdx)
         {
-            BluOSClient p = PlayerRegistry.GetPlayer((int)playerIdx);
+            BluOSClient p = PlayerRegistry.GetPlayer(playerIdx);
             // The leader cannot be staged as its own member, and nothing can be staged before the
             // leader is known.
             if (p != null && Master != null && p != Master)
@@ -211,7 +211,7 @@ namespace Zenvatix.SimplSharp.BluOS
 
         public void RemovePlayer(ushort playerIdx)
         {
-            BluOSClient p = PlayerRegistry.GetPlayer((int)playerIdx);
+            BluOSClient p = PlayerRegistry.GetPlayer(playerIdx);
             if (p != null && Master != null && p != Master)
             {
                 try

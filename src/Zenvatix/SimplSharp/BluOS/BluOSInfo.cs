@@ -49,12 +49,12 @@ namespace Zenvatix.SimplSharp.BluOS
 
         public SimplSharpString GetPlayerNameByIndex(ushort idx)
         {
-            return new SimplSharpString(PlayerRegistry.GetPlayerName((int)idx));
+            return new SimplSharpString(PlayerRegistry.GetPlayerName(idx));
         }
 
         public ushort GetPlayerOnlineStateByIndex(ushort idx)
         {
-            return (ushort)(PlayerRegistry.IsPlayerOnline((int)idx) ? 1 : 0);
+            return (ushort)(PlayerRegistry.IsPlayerOnline(idx) ? 1 : 0);
         }
 
         public void IdentifySlotByName(ushort idx, SimplSharpString playerName)

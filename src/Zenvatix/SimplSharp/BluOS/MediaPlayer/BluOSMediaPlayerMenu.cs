@@ -504,11 +504,11 @@ public class BluOSMediaPlayerMenu : IMenu
         {
             add
             {
-                stateChanged = (CrpcEventHandler<MenuStateChangedEventArgs>)Delegate.Combine((Delegate) stateChanged, value);
+                stateChanged += value;
             }
             remove
             {
-                stateChanged = (CrpcEventHandler<MenuStateChangedEventArgs>)Delegate.Remove((Delegate) stateChanged, value);
+                stateChanged -= value;
             }
         }
 
@@ -582,11 +582,11 @@ public class BluOSMediaPlayerMenu : IMenu
         {
             add
             {
-                statusMsgMenuChanged = (CrpcEventHandler<MenuStatusMsgEventArgs>)Delegate.Combine((Delegate) statusMsgMenuChanged, value);
+                statusMsgMenuChanged += value;
             }
             remove
             {
-                statusMsgMenuChanged = (CrpcEventHandler<MenuStatusMsgEventArgs>)Delegate.Remove((Delegate) statusMsgMenuChanged, value);
+                statusMsgMenuChanged -= value;
             }
         }
 
@@ -617,11 +617,11 @@ public class BluOSMediaPlayerMenu : IMenu
         {
             add
             {
-                busyChanged = (CrpcEventHandler<MenuBusyEventArgs>)Delegate.Combine((Delegate) busyChanged, value);
+                busyChanged += value;
             }
             remove
             {
-                busyChanged = (CrpcEventHandler<MenuBusyEventArgs>)Delegate.Remove((Delegate) busyChanged, value);
+                busyChanged -= value;
             }
         }
 
@@ -647,11 +647,11 @@ public class BluOSMediaPlayerMenu : IMenu
         {
             add
             {
-                clearChanged = (CrpcEventHandler<MenuClearEventArgs>)Delegate.Combine((Delegate) clearChanged, value);
+                clearChanged += value;
             }
             remove
             {
-                clearChanged = (CrpcEventHandler<MenuClearEventArgs>)Delegate.Remove((Delegate) clearChanged, value);
+                clearChanged -= value;
             }
         }
 
@@ -671,11 +671,11 @@ public class BluOSMediaPlayerMenu : IMenu
         {
             add
             {
-                listChanged = (CrpcEventHandler<MenuUpdateEventArgs>)Delegate.Combine((Delegate) listChanged, value);
+                listChanged += value;
             }
             remove
             {
-                listChanged = (CrpcEventHandler<MenuUpdateEventArgs>)Delegate.Remove((Delegate) listChanged, value);
+                listChanged -= value;
             }
         }
 
