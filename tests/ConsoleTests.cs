@@ -12,7 +12,8 @@ namespace BluOS.Tests
     }
 
     /// <summary>
-    /// J2 and the debug half of J12, which print on the processor's console: run alone, with it caught.
+    /// Finding a player by name and debug output, which print on the processor's console: run alone,
+    /// with it caught.
     /// </summary>
     [Collection("Console")]
     public class ConsoleTests : IDisposable

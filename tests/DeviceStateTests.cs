@@ -8,7 +8,7 @@ using Flags = solriRo.BluOsDeviceState.ChangeFlags;
 namespace BluOS.Tests
 {
     /// <summary>
-    /// The status parser that J1, J3 and J4 rest on.
+    /// The status parser that following a player, its direct controls and its position rest on.
     /// </summary>
     public class DeviceStateTests
     {

@@ -11,7 +11,7 @@ using Zenvatix.SimplSharp.BluOS;
 namespace BluOS.Tests
 {
     /// <summary>
-    /// The LSDP packet rules that J2 rests on.
+    /// The LSDP packet rules that finding a player by name rests on.
     /// </summary>
     public class DiscoveryTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 namespace BluOS.Tests
 {
     /// <summary>
-    /// J6 and J7: the player list and groups over the registry that every client fills. The registry's
+    /// The player list and groups over the registry that every client fills. The registry's
     /// slots are shared, so these run one after another.
     /// </summary>
     public class GroupTests

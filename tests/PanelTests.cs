@@ -6,7 +6,7 @@ using Xunit;
 namespace BluOS.Tests
 {
     /// <summary>
-    /// J8 to J12: a touch panel's CRPC messages through CrpcMessageIn, the answers out through CrpcMessageOut.
+    /// A touch panel's CRPC messages through CrpcMessageIn, the answers out through CrpcMessageOut.
     /// </summary>
     public class PanelTests
     {

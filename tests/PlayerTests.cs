@@ -5,7 +5,7 @@ using Xunit;
 namespace BluOS.Tests
 {
     /// <summary>
-    /// J1, J3, J4, J5: one player followed by address and driven by the S+ functions.
+    /// One player followed by address and driven by the S+ functions.
     /// </summary>
     public class PlayerTests
     {

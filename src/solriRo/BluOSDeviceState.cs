@@ -780,8 +780,6 @@ namespace solriRo
 				// The three titles are packed with empty ones skipped, so no blank line is left
 				// between them. For example, title1 "", title2 "A" and title3 "B" give lines "A",
 				// "B", "".
-				string title3_ = title3;
-
 				List<string> titles = new List<string>();
 
 				if (!string.IsNullOrEmpty(title1))
@@ -792,9 +790,9 @@ namespace solriRo
 				{
 					titles.Add(title2);
 				}
-				if (!string.IsNullOrEmpty(title3_))
+				if (!string.IsNullOrEmpty(title3))
 				{
-					titles.Add(title3_);
+					titles.Add(title3);
 				}
 
 				SetTitleLine1(SetIfChanged(ChangeFlags.Line1, GetTitleLine1(), 

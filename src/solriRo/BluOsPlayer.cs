@@ -45,7 +45,7 @@ internal sealed class BluOsPlayer
     /// Replaced in Connect once the address and port are known. The placeholder keeps deviceState
     /// non-null for the skip, back, love and ban lookups.
     /// </summary>
-    private BluOsDeviceState deviceState = new BluOsDeviceState(IPAddress.None, 11000);
+    private BluOsDeviceState deviceState = new BluOsDeviceState(IPAddress.None, DefaultPort);
     /// <summary>
     /// The volume reply and the status poll come back on two threads; each parses into deviceState and
     /// applies its change flags under this lock, so that neither clears the other's flags.

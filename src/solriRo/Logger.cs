@@ -1,6 +1,3 @@
-using System;
-using Crestron.SimplSharp;
-
 namespace solriRo {
 	using System;
 	using Crestron.SimplSharp;
