@@ -535,6 +535,24 @@ internal sealed class BluOsPlayer
         return false;
     }
     
+    /// <summary>
+    /// Parses a reply into deviceState and applies its change flags to the owner, both under
+    /// stateLock.
+    /// </summary>
+    private void ApplyReply(Action parse)
+    {
+        try
+        {
+            stateLock.Enter();
+            parse();
+            client.ApplyDeviceState(deviceState);
+        }
+        finally
+        {
+            stateLock.Leave();
+        }
+    }
+    
     private void OnVolumeTimer(object userObject)
     {
         volumeEvent.Set();
@@ -546,16 +564,7 @@ internal sealed class BluOsPlayer
         {
             if (response.Code == 200)
             {
-                try
-                {
-                    stateLock.Enter();
-                    deviceState.ParseVolumeStatus(BluOsPlayer.ReadContentUtf8(response));
-                    client.ApplyDeviceState(deviceState);
-                }
-                finally
-                {
-                    stateLock.Leave();
-                }
+                ApplyReply(() => deviceState.ParseVolumeStatus(BluOsPlayer.ReadContentUtf8(response)));
                 SetConnected(true);
             }
         }
@@ -717,16 +726,7 @@ internal sealed class BluOsPlayer
                     {
                         this.etag = XmlHelper.ReadStringAttribute(BluOsPlayer.ReadContentUtf8(response), "status", "etag");
                         SetConnected(true);
-                        try
-                        {
-                            stateLock.Enter();
-                            deviceState.ParseStatus(BluOsPlayer.ReadContentUtf8(response));
-                            client.ApplyDeviceState(deviceState);
-                        }
-                        finally
-                        {
-                            stateLock.Leave();
-                        }
+                        ApplyReply(() => deviceState.ParseStatus(BluOsPlayer.ReadContentUtf8(response)));
                         // Every status change also triggers a sync-status query through the
                         // command channel, so it takes its turn behind the command gate.
                         RequestSyncStatus();
