@@ -154,11 +154,7 @@ namespace solriRo
             }
             // A swap changes what the slots hold, so it is raised like any other change.
             if (GetPlayer(index) != previous)
-            {
-                EventHandler handler = playersChanged;
-                if (handler != null)
-                    handler.Invoke(null, EventArgs.Empty);
-            }
+                RaisePlayersChanged();
         }
         private static void EnsureTargetSlot(int index)
         {
@@ -280,11 +276,14 @@ namespace solriRo
             // The event is raised after the lock is released so handlers can call back into the
             // registry without holding playersLock.
             if (changed)
-            {
-                EventHandler handler = playersChanged;
-                if (handler != null)
-                    handler.Invoke(null, EventArgs.Empty);
-            }
+                RaisePlayersChanged();
+        }
+
+        private static void RaisePlayersChanged()
+        {
+            EventHandler handler = playersChanged;
+            if (handler != null)
+                handler.Invoke(null, EventArgs.Empty);
         }
 
         // Returns a list of BluOSClients from a list of player endpoints
